@@ -1,0 +1,198 @@
+using System.Text;
+using System.Security.Cryptography;
+using System.IO;
+using NetIDStructures;
+
+namespace NetID.identity
+{
+    public sealed class IdentityEncyption
+    {
+        public IdentityEncyption()
+        {}
+
+        public byte[] EncryptData(CryptMethod cryptmethod, byte[] key, byte[] data)
+        {
+            switch (cryptmethod)
+            {
+                case CryptMethod.AES256:
+                    return EncryptAES256(key, data);
+                default:
+                    return null;
+            }
+        }
+
+        public byte[] DecryptData(CryptMethod cryptmethod, byte[] key, byte[] data)
+        {
+            return DecryptRijandel(key, data);
+        }
+
+        private byte[] EncryptAES256(byte[] key, byte[] data)
+        {
+            byte[] encrdata = null;
+            encrdata = EncryptRijandel(key, data);
+            return encrdata;
+        }
+
+        private byte[] EncryptRijandel(byte[] key, byte[] toencrypt)
+        {
+            byte[] toret = null;
+            byte[] rijndelkey = null;
+            byte[] rijnadelIV = null;
+
+            rijndelkey = new byte[key.Length / 2];
+            rijnadelIV = new byte[key.Length / 2];
+
+            for (int i = 0; i < key.Length / 2; i++)
+            {
+                rijndelkey[i] = key[i];
+            }
+            for (int i = key.Length / 2; i < key.Length; i++)
+            {
+                rijnadelIV[i - key.Length / 2] = key[i];
+            }
+
+            RijndaelManaged Aes128 = new RijndaelManaged();
+            Aes128.BlockSize = 256;
+            Aes128.KeySize = 256;
+            Aes128.Key = rijndelkey;
+            Aes128.IV = rijnadelIV;
+
+            ICryptoTransform encryptor = Aes128.CreateEncryptor(rijndelkey, rijnadelIV);
+
+            MemoryStream ms = new MemoryStream();
+            CryptoStream cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Write);
+
+            cs.Write(toencrypt, 0, toencrypt.Length);
+            cs.FlushFinalBlock();
+
+            toret = ms.ToArray();
+            return toret ;
+        }
+
+        private byte[] DecryptRijandel(byte[] key, byte[] todecrypt)
+        {
+            byte[] toret = null;
+            byte[] rijndelkey = null;
+            byte[] rijnadelIV = null;
+
+            rijndelkey = new byte[key.Length / 2];
+            rijnadelIV = new byte[key.Length / 2];
+
+            for (int i = 0; i < key.Length / 2; i++)
+            {
+                rijndelkey[i] = key[i];
+            }
+            for (int i = key.Length / 2; i < key.Length; i++)
+            {
+                rijnadelIV[i - key.Length / 2] = key[i];
+            }
+
+            RijndaelManaged Aes128 = new RijndaelManaged();
+            Aes128.BlockSize = 256;
+            Aes128.KeySize = 256;
+            Aes128.Key = rijndelkey;
+            Aes128.IV = rijnadelIV;
+
+            ICryptoTransform encryptor = Aes128.CreateDecryptor(rijndelkey, rijnadelIV);
+
+            System.IO.MemoryStream ms = new System.IO.MemoryStream(todecrypt);
+            CryptoStream cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Read);
+
+            toret = new byte[todecrypt.Length];
+            cs.Read(toret, 0, toret.Length);
+
+            return toret;            
+        }
+
+        public byte[] HashPassword(HashTypes type, string password)
+        {
+            SHA512Managed s1 = new SHA512Managed();
+            return s1.ComputeHash(System.Text.ASCIIEncoding.UTF8.GetBytes(password));
+        }
+
+        public NetIDPersonalKeys GeneratePersonalKeys()
+        {
+
+            RSACryptoServiceProvider r = new RSACryptoServiceProvider(2048);
+            NetIDPersonalKeys toret = new NetIDPersonalKeys();
+
+            toret.CryptMethod = AsymCryptMethod.RSA2048;
+            toret.PrivateKey = ASCIIEncoding.UTF8.GetBytes(r.ToXmlString(true));
+            toret.PublicKey = ASCIIEncoding.UTF8.GetBytes(r.ToXmlString(false));
+
+            return toret;
+        }
+        public byte[] SignData(AsymCryptMethod cryptmethod, byte[] key, byte[] data)
+        {
+            SHA512Managed hash1=new SHA512Managed();
+            byte[] hashdata = hash1.ComputeHash(data);
+
+            RSACryptoServiceProvider r=new RSACryptoServiceProvider(2048);
+            r.FromXmlString(ASCIIEncoding.UTF8.GetString(key));
+            return r.SignHash(hashdata, CryptoConfig.MapNameToOID("SHA512"));
+        }
+
+        public bool EncryptFile(string FileName, string newFileName, byte[] key, CryptMethod crmethod)
+        {
+            FileStream fsCrypt=null;
+            FileStream fsCrypt2=null;
+            try
+            {
+                fsCrypt = new FileStream(FileName, FileMode.Open, FileAccess.Read);
+
+
+                byte[] bytes = new byte[fsCrypt.Length];
+                fsCrypt.Read(bytes, 0, (int)fsCrypt.Length);
+                fsCrypt.Close();
+
+                byte[] newbytes = EncryptRijandel(key, bytes);
+                fsCrypt2 = new FileStream(newFileName, FileMode.Create, FileAccess.Write, FileShare.None);
+                fsCrypt2.Write(newbytes, 0, newbytes.Length);
+                fsCrypt2.Close();
+
+                return true;
+            }
+            catch
+            {
+                if (fsCrypt != null) fsCrypt.Close();
+                if (fsCrypt2 != null) fsCrypt2.Close();
+            }
+            return false;
+        }
+
+
+        public bool DecryptFile(string FileName, string newFileName, byte[] key, CryptMethod crmethod)
+        {
+            FileStream fsCrypt=null;
+            FileStream fsCrypt2=null;
+            try
+            {
+                fsCrypt = new FileStream(FileName, FileMode.Open, FileAccess.Read);
+
+
+                byte[] bytes =new byte[fsCrypt.Length];
+                fsCrypt.Read(bytes, 0, bytes.Length);
+                fsCrypt.Close();
+
+                byte[] newbytes = DecryptRijandel(key, bytes);
+                fsCrypt2 = new FileStream(newFileName, FileMode.Create, FileAccess.Write);
+                fsCrypt2.Write(newbytes, 0, newbytes.Length);
+                fsCrypt2.Close();
+
+                return true;
+            }
+            catch
+            {
+                if (fsCrypt != null) fsCrypt.Close();
+                if (fsCrypt2 != null) fsCrypt2.Close();
+            }
+            return false;
+        }
+
+        
+        
+        
+        
+    }
+
+}
