@@ -13,7 +13,13 @@ namespace NetID.advservice {
     public class adservice : System.Web.Services.Protocols.SoapHttpClientProtocol {
         
         public adservice() {
-            this.Url = "http://netid.example/adv/adservice.asmx";
+            string urlSetting = System.Configuration.ConfigurationManager.AppSettings["NetID.advservice.adservice"];
+            if ((urlSetting != null)) {
+                this.Url = urlSetting;
+            }
+            else {
+                this.Url = "http://netid.example/adv/adservice.asmx";
+            }
         }
 
         [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://adservice.example/clip/adservice/HelloWorld", RequestNamespace="http://adservice.example/clip/adservice", ResponseNamespace="http://adservice.example/clip/adservice", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]

@@ -99,7 +99,8 @@ namespace NetID.identity
             CryptoStream cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Read);
 
             toret = new byte[todecrypt.Length];
-            cs.Read(toret, 0, toret.Length);
+            int read = cs.Read(toret, 0, toret.Length);
+            System.Array.Resize(ref toret, read);
 
             return toret;            
         }

@@ -129,7 +129,8 @@ namespace NetID.server
             
 
             _decData = new byte[todecrypt.Length]; 
-            _crStream.Read(_decData, 0, _decData.Length);
+            int _read = _crStream.Read(_decData, 0, _decData.Length);
+            System.Array.Resize(ref _decData, _read);
             return _decData;
 
         }

@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using System.Text;
+using NetID.identity;
+using NetIDStructures;
+using Xunit;
+
+namespace NetID.Tests
+{
+	public class IdentityTests
+	{
+		internal static Identity NewIdentity(IdentityManagement idm, string name)
+		{
+			if (Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "Data\\" + name))
+				Directory.Delete(AppDomain.CurrentDomain.BaseDirectory + "Data\\" + name, true);
+			Identity id = new Identity();
+			id.IdentityName = name;
+			NetIDPersonalData pdata = new NetIDPersonalData();
+			pdata.FirstName = "Anna";
+			pdata.emails = new string[0]; pdata.Phones = new string[0]; pdata.Mobiles = new string[0];
+			pdata.Keys = new IdentityEncyption().GeneratePersonalKeys();
+			id.FillPersonalData(pdata);
+			NetIDLoginData ld = new NetIDLoginData();
+			ld.ServiceName = "mail.example"; ld.ServiceType = "WWW";
+			ld.Login = Encoding.UTF8.GetBytes("anna"); ld.Password = Encoding.UTF8.GetBytes("s3cret");
+			id.AddLoginData(ld);
+			idm.AddNewIdentity(id);
+			return id;
+		}
+
+		[Fact]
+		public void SavedIdentityLoadsOnlyWithItsPassword()
+		{
+			IdentityManagement idm = new IdentityManagement();
+			idm.EnterPassword(Encoding.UTF8.GetBytes("master"));
+			NewIdentity(idm, "idtest");
+
+			IdentityManagement again = new IdentityManagement();
+			again.LoadIdentities("master");
+			Identity loaded = again.GetIDByName("idtest");
+			Assert.NotNull(loaded);
+			Assert.Equal("s3cret", Encoding.UTF8.GetString(loaded.GetLoginData("mail.example").Password));
+			Assert.Equal("Anna", loaded.GetPersonalData().FirstName);
+
+			IdentityManagement wrong = new IdentityManagement();
+			wrong.LoadIdentities("other");
+			Assert.Null(wrong.GetIDByName("idtest"));
+		}
+	}
+}
