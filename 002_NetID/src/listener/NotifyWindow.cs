@@ -48,6 +48,19 @@ namespace NetID.listener
 			this.StartPosition = FormStartPosition.Manual;
 			this.Location = new System.Drawing.Point(Screen.PrimaryScreen.WorkingArea.Right - 220, Screen.PrimaryScreen.WorkingArea.Bottom - 240);
 			this.Text = "NetID";
+			this.Shown += new EventHandler(this.NotifyWindow_Shown);
+		}
+
+		/// <summary>
+		/// Under Mono ShowDialog disables every other window of the program; the notify window runs
+		/// its own loop on its own thread and leaves them usable, as where modality is per thread.
+		/// </summary>
+		private void NotifyWindow_Shown(object sender, EventArgs e)
+		{
+			foreach(Form form in Application.OpenForms)
+			{
+				if(form!=this && form.IsHandleCreated) form.BeginInvoke(new MethodInvoker(delegate { form.Enabled=true; }));
+			}
 		}
 
 		private void button1_Click(object sender, EventArgs e)

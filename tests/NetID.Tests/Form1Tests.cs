@@ -1,0 +1,44 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using NetID.identity;
+using NetID.security;
+using Xunit;
+
+namespace NetID.Tests
+{
+	public class Form1Tests
+	{
+		[Fact]
+		public void StartAsksThePasswordAndListsTheIdentitiesItOpens()
+		{
+			IdentityManagement idm = new IdentityManagement();
+			idm.EnterPassword(Encoding.UTF8.GetBytes("formpw"));
+			IdentityTests.NewIdentity(idm, "formtest");
+			idm.StopNotifyWnd();
+
+			Form1 form = new Form1();
+			Thread person = new Thread(() =>
+			{
+				PasswordDialog dlg = null;
+				for (int i = 0; i < 100 && (dlg == null || !dlg.IsHandleCreated); i++, Thread.Sleep(100))
+					dlg = Application.OpenForms.OfType<PasswordDialog>().FirstOrDefault();
+				dlg.Invoke(new MethodInvoker(delegate { dlg.password.Text = "formpw"; dlg.DialogResult = DialogResult.OK; }));
+			});
+			person.Start();
+			form.Show();
+			try
+			{
+				TreeNode id = form.treeView1.Nodes.Cast<TreeNode>().Single(n => n.Text == "formtest");
+				Assert.Equal("mail.example - anna", id.Nodes[0].Nodes[0].Text);
+				Assert.Equal("WWW", id.Nodes[0].Text);
+			}
+			finally
+			{
+				form.MyClose();
+			}
+		}
+	}
+}
