@@ -46,5 +46,40 @@ namespace NetID.Tests
 			wrong.LoadIdentities("other");
 			Assert.Null(wrong.GetIDByName("idtest"));
 		}
+			[Fact]
+		public void LoginDataFilesPasswordsAndDeletion()
+		{
+			IdentityManagement idm = new IdentityManagement();
+			idm.EnterPassword(Encoding.UTF8.GetBytes("files"));
+			Identity id = NewIdentity(idm, "filetest");
+			Assert.Equal(new[] { "WWW" }, id.GetServiceTypeList());
+			id.RemoveLoginData(id.GetLoginData("mail.example"));
+			Assert.Equal(0, id.GetLoginDataCount());
+
+			string dir = AppDomain.CurrentDomain.BaseDirectory;
+			byte[] content = Encoding.UTF8.GetBytes("a file of the identity");
+			File.WriteAllBytes(dir + "report.txt", content);
+			NetIDOtherDataFileList etr = new NetIDOtherDataFileList();
+			etr.FileName = "report.txt";
+			id.AddOtherDataFile(etr, dir + "report.txt");
+			id.AddOtherDataFile(etr, dir + "report.txt");
+			NetIDOtherDataFileList second = (NetIDOtherDataFileList)id.GetOtherDataFiles()[1];
+			Assert.Matches(@"^report\d+\.txt$", second.FileName);
+			Assert.NotEqual(content, File.ReadAllBytes(dir + "Data/filetest/Files/report.txt"));
+			Directory.CreateDirectory(dir + "out");
+			id.SaveFileToDisc(second, dir + "out");
+			Assert.Equal(content, File.ReadAllBytes(dir + "out/" + second.FileName));
+			id.RemoveOtherDataFile(second);
+			Assert.False(File.Exists(dir + "Data/filetest/Files/" + second.FileName));
+			Assert.Single(id.GetOtherDataFiles());
+
+			string password = id.GeneratePassword();
+			Assert.InRange(password.Length, 12, 29);
+			Assert.DoesNotMatch(@"[<>;/\\:]", password);
+
+			idm.DeleteIdentity(id);
+			Assert.Null(idm.GetIDByName("filetest"));
+			Assert.False(Directory.Exists(dir + "Data/filetest"));
+		}
 	}
 }

@@ -149,7 +149,7 @@ namespace NetID.identity
 
                 string newfilename = etr.FileName;
                 string ext = etr.FileName.Substring(etr.FileName.Length-4,4);
-                string basestring = etr.FileName.Substring(0, etr.FileName.Length - 5);
+                string basestring = etr.FileName.Substring(0, etr.FileName.Length - 4);
 
                 Random random = new Random();
                 while (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "Data\\" + _IdentityName + "\\Files\\" + newfilename) == true)
