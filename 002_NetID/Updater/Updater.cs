@@ -16,7 +16,7 @@ namespace NetID.updater
 		static void Main()
 		{
 			string dir=AppDomain.CurrentDomain.BaseDirectory;
-			while(Process.GetProcessesByName("NetID").Length>0)
+			while(Process.GetProcessesByName("NetID").Length>0 || ParentIsNetID())
 			{
 				Thread.Sleep(500);
 			}
@@ -24,6 +24,24 @@ namespace NetID.updater
 			op.extractAllFromZipFile(dir+"newver.zip",dir,true,true);
 			File.Delete(dir+"newver.zip");
 			Process.Start(dir+"NetID.exe");
+		}
+
+		/// <summary>
+		/// Under Mono NetID's process is named mono: tells whether the NetID that started
+		/// this Updater (its parent, read from /proc) still runs
+		/// </summary>
+		static bool ParentIsNetID()
+		{
+			try
+			{
+				string stat=File.ReadAllText("/proc/self/stat");
+				string ppid=stat.Substring(stat.LastIndexOf(')')+2).Split(' ')[1];
+				return File.ReadAllText("/proc/"+ppid+"/cmdline").Contains("NetID.exe");
+			}
+			catch
+			{
+				return false;
+			}
 		}
 	}
 }

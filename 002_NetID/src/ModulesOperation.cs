@@ -25,7 +25,7 @@ namespace NetID
                 if (!extractLocation.EndsWith("\\"))
                     extractLocation += "\\";
 
-                string fullExtractLocation = Path.GetFullPath(extractLocation);
+                string fullExtractLocation = Path.GetFullPath(extractLocation.Replace('\\', Path.DirectorySeparatorChar));
 
                 ZipInputStream s = new ZipInputStream(File.OpenRead(zipFileName));
                 ZipEntry theEntry;
@@ -43,7 +43,7 @@ namespace NetID
                     string fileName = Path.GetFileName(entryFileName);
 
                     //skip entries whose path leads outside the extract location
-                    string fullDirectory = Path.GetFullPath(extractLocation + directoryName);
+                    string fullDirectory = Path.GetFullPath((extractLocation + directoryName).Replace('\\', Path.DirectorySeparatorChar));
                     if (!fullDirectory.EndsWith("\\"))
                         fullDirectory += "\\";
                     if (!fullDirectory.StartsWith(fullExtractLocation, StringComparison.OrdinalIgnoreCase))
