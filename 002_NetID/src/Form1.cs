@@ -120,7 +120,8 @@ namespace NetID
 			RegisterAcceptFields raf=new RegisterAcceptFields();
 			raf.Text="NetID - new identity";
 			foreach(string field in fields)
-				raf.proptable.Properties.Add(new PropertySpec(NetIDResourceManager.GetString(field),typeof(System.String),NetIDResourceManager.GetString("_Text_PersonalInfo")));
+				raf.proptable.Properties.Add(new PropertySpec(NetIDResourceManager.GetString(field),field=="_Text_Birthdate" ? typeof(DateTime) : typeof(System.String),NetIDResourceManager.GetString("_Text_PersonalInfo")));
+			raf.proptable[NetIDResourceManager.GetString("_Text_Birthdate")]=DateTime.Today;
 			raf.propertyGrid1.SelectedObject=raf.proptable;
 			if(raf.ShowDialog()==DialogResult.OK) NewIdentity(raf.proptable);
 		}
@@ -139,8 +140,7 @@ namespace NetID
 			pdata.emails=List(Field(table,"_Text_Email"));
 			pdata.Phones=List(Field(table,"_Text_Phone"));
 			pdata.Mobiles=List(Field(table,"_Text_Mobile"));
-			DateTime birthdate;
-			pdata.DateOfBirth=DateTime.TryParse(Field(table,"_Text_Birthdate"),out birthdate) ? birthdate.ToString("s") : "";
+			pdata.DateOfBirth=((DateTime)table[NetIDResourceManager.GetString("_Text_Birthdate")]).ToString("s");
 			pdata.Street=Field(table,"_Text_Street");
 			pdata.City=Field(table,"_Text_City");
 			pdata.Zipcode=Field(table,"_Text_ZipCode");

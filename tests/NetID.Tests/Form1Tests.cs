@@ -20,24 +20,27 @@ namespace NetID.Tests
 			idm.StopNotifyWnd();
 
 			Form1 form = new Form1();
-			Thread person = new Thread(() =>
-			{
-				PasswordDialog dlg = null;
-				for (int i = 0; i < 100 && (dlg == null || !dlg.IsHandleCreated); i++, Thread.Sleep(100))
-					dlg = Application.OpenForms.OfType<PasswordDialog>().FirstOrDefault();
-				dlg.Invoke(new MethodInvoker(delegate { dlg.password.Text = "formpw"; dlg.DialogResult = DialogResult.OK; }));
-			});
-			person.Start();
-			form.Show();
+			ManualResetEvent shown = new ManualResetEvent(false);
+			form.Shown += delegate { shown.Set(); };
+			Thread ui = new Thread(delegate () { Application.Run(form); });
+			ui.SetApartmentState(ApartmentState.STA);
+			ui.Start();
+			PasswordDialog dlg = null;
+			for (int i = 0; i < 100 && (dlg == null || !dlg.IsHandleCreated); i++, Thread.Sleep(100))
+				dlg = Application.OpenForms.OfType<PasswordDialog>().FirstOrDefault();
+			dlg.Invoke(new MethodInvoker(delegate { dlg.password.Text = "formpw"; dlg.DialogResult = DialogResult.OK; }));
 			try
 			{
-				TreeNode id = form.treeView1.Nodes.Cast<TreeNode>().Single(n => n.Text == "formtest");
-				Assert.Equal("mail.example - anna", id.Nodes[0].Nodes[0].Text);
+				Assert.True(shown.WaitOne(30000));
+				TreeNode id = null;
+				form.Invoke(new MethodInvoker(delegate { id = form.treeView1.Nodes.Cast<TreeNode>().Single(n => n.Text == "formtest"); }));
 				Assert.Equal("WWW", id.Nodes[0].Text);
+				Assert.Equal("mail.example - anna", id.Nodes[0].Nodes[0].Text);
 			}
 			finally
 			{
 				form.MyClose();
+				Assert.True(ui.Join(10000));
 			}
 		}
 	}

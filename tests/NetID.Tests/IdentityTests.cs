@@ -17,6 +17,7 @@ namespace NetID.Tests
 			id.IdentityName = name;
 			NetIDPersonalData pdata = new NetIDPersonalData();
 			pdata.FirstName = "Anna";
+			pdata.DateOfBirth = "1990-01-31T00:00:00";
 			pdata.emails = new string[0]; pdata.Phones = new string[0]; pdata.Mobiles = new string[0];
 			pdata.Keys = new IdentityEncyption().GeneratePersonalKeys();
 			id.FillPersonalData(pdata);

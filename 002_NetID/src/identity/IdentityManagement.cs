@@ -842,7 +842,15 @@ namespace NetID.identity
 							}
 							else if(ps.Name==NetIDResourceManager.GetString("_Text_Birthdate"))
 							{
-								ra.Name=FindReturnFieldName(requestedfields,"dateofbirth");
+								ra.Name=FindReturnFieldName(requestedfields,"birthdate");
+							}
+							else if(ps.Name==NetIDResourceManager.GetString("_Text_ZipCode"))
+							{
+								ra.Name=FindReturnFieldName(requestedfields,"zip");
+							}
+							else if(ps.Name==NetIDResourceManager.GetString("_Text_Region"))
+							{
+								ra.Name=FindReturnFieldName(requestedfields,"region");
 							}
 							else if(ps.Name==NetIDResourceManager.GetString("_Text_Phone"))
 							{
@@ -862,8 +870,8 @@ namespace NetID.identity
 							// A row whose request field cannot be found is left out of the reply.
 							if(ra.Name!=null && ra.Name!="")
 							{
-								// An untouched blank row yields a null string here.
-								ra.Value=Encoding.UTF8.GetBytes((string) raf.proptable[ps.Name]);
+								// An untouched blank row yields an empty value.
+								ra.Value=Encoding.UTF8.GetBytes((string) raf.proptable[ps.Name] ?? "");
 								returns.Add(ra);
 							}
 							

@@ -112,6 +112,7 @@ namespace NetID.listener
 				do
 				{
 					reccounter=_worksocket.Receive(byteBuffer, byteBuffer.Length,0);
+					if(reccounter==0) return false;
 
 					strReceivedData=System.Text.Encoding.UTF8.GetString(byteBuffer);
 					if(strReceivedData.IndexOf("</EOT>")>-1 && reccounter<byteBuffer.Length)
