@@ -194,6 +194,8 @@ namespace NetID
 				Invoke(new MethodInvoker(MyClose));
 				return;
 			}
+			// Under Mono a dialog of another thread can leave this window disabled, and a disabled form ignores Close
+			Enabled=true;
 			Close();
 		}
 
