@@ -25,10 +25,7 @@ namespace NetID.Tests
 			Thread ui = new Thread(delegate () { Application.Run(form); });
 			ui.SetApartmentState(ApartmentState.STA);
 			ui.Start();
-			PasswordDialog dlg = null;
-			for (int i = 0; i < 100 && (dlg == null || !dlg.IsHandleCreated); i++, Thread.Sleep(100))
-				dlg = Application.OpenForms.OfType<PasswordDialog>().FirstOrDefault();
-			dlg.Invoke(new MethodInvoker(delegate { dlg.password.Text = "formpw"; dlg.DialogResult = DialogResult.OK; }));
+			ListenerTests.Answer<PasswordDialog>(dlg => dlg.password.Text = "formpw");
 			try
 			{
 				Assert.True(shown.WaitOne(30000));

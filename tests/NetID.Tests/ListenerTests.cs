@@ -68,7 +68,7 @@ namespace NetID.Tests
 		}
 
 		// Answers a dialog as a person would: waits for it, lets 'act' set its fields, then presses OK
-		static T Answer<T>(Action<T> act = null) where T : Form
+		internal static T Answer<T>(Action<T> act = null) where T : Form
 		{
 			for (int i = 0; i < 300; i++, Thread.Sleep(100))
 			{
