@@ -194,9 +194,24 @@ namespace NetID
 				Invoke(new MethodInvoker(MyClose));
 				return;
 			}
-			// Under Mono a dialog of another thread can leave this window disabled, and a disabled form ignores Close
-			Enabled=true;
 			Close();
+		}
+
+		/// <summary>
+		/// Mono ignores WM_CLOSE while any modal form is active, even one of another thread, and after each
+		/// dialog it activates the notify window, modal on its own thread: here, as on Windows, only a dialog
+		/// of this thread holds the close back
+		/// </summary>
+		protected override void WndProc(ref Message m)
+		{
+			if(m.Msg==0x0010 && !(Form.ActiveForm is Form active && active!=this && active.Modal && !active.InvokeRequired))
+			{
+				CancelEventArgs args=new CancelEventArgs();
+				OnClosing(args);
+				if(!args.Cancel) Dispose();
+				return;
+			}
+			base.WndProc(ref m);
 		}
 
 		private void Form1_Closing(object sender, CancelEventArgs e)

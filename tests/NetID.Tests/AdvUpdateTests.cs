@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -123,24 +122,6 @@ namespace NetID.Tests
 			}
 		}
 
-		[DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
-		[DllImport("libX11.so.6")] static extern byte XKeysymToKeycode(IntPtr display, IntPtr keysym);
-		[DllImport("libX11.so.6")] static extern int XFlush(IntPtr display);
-		[DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
-		[DllImport("libXtst.so.6")] static extern int XTestFakeKeyEvent(IntPtr display, uint keycode, int press, UIntPtr delay);
-
-		// types on the X display as a person would (lower-case letters and Enter)
-		static void Type(IntPtr x, string keys)
-		{
-			foreach (char c in keys)
-			{
-				byte code = XKeysymToKeycode(x, (IntPtr)(c == '\n' ? 0xff0d : c));
-				XTestFakeKeyEvent(x, code, 1, UIntPtr.Zero);
-				XTestFakeKeyEvent(x, code, 0, UIntPtr.Zero);
-			}
-			XFlush(x);
-		}
-
 		static int[] NetIDsIn(string dir)
 		{
 			return Process.GetProcesses().Select(p => p.Id).Where(id =>
@@ -163,17 +144,18 @@ namespace NetID.Tests
 			ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + dir + "NetID.exe\"");
 			psi.UseShellExecute = false;
 			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-			IntPtr x = XOpenDisplay(IntPtr.Zero);
+			IntPtr x = X11.XOpenDisplay(IntPtr.Zero);
 			Assert.NotEqual(IntPtr.Zero, x);
 			Process netid = Process.Start(psi);
 			try
 			{
-				// the master password, then OK in the Update dialog: Enter until the update is unpacked
-				for (int i = 0; i < 30; i++)
+				// the master password, then a click on OK in the Update dialog, until the update is unpacked
+				for (int i = 0; i < 30 && File.Exists(dir + "newver.zip"); i++)
 				{
 					Thread.Sleep(1500);
-					if (!File.Exists(dir + "newver.zip")) break;
-					Type(x, "pw\n");
+					IntPtr update = X11.Find(x, X11.XDefaultRootWindow(x), "NetID - update");
+					if (update == IntPtr.Zero) X11.Type(x, "pw\n");
+					else X11.Click(x, X11.Find(x, update, "OK"));
 				}
 				Assert.True(netid.WaitForExit(15000));
 				Assert.False(File.Exists(dir + "newver.zip"));
@@ -184,7 +166,7 @@ namespace NetID.Tests
 			}
 			finally
 			{
-				XCloseDisplay(x);
+				X11.XCloseDisplay(x);
 				if (!netid.HasExited) netid.Kill();
 				foreach (int id in NetIDsIn(dir)) Process.GetProcessById(id).Kill();
 				Thread.Sleep(500);

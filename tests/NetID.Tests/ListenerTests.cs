@@ -62,7 +62,7 @@ namespace NetID.Tests
 		public void Dispose()
 		{
 			if (addon != null) addon.Dispose();
-			if (form != null) form.MyClose();
+			if (form != null && !form.IsDisposed) form.MyClose();
 			if (ui != null) ui.Join(10000);
 			Application.ThreadException -= logPaintError;
 		}
@@ -167,6 +167,12 @@ namespace NetID.Tests
 			Assert.Equal("jim", Encoding.UTF8.GetString(saved.Login));
 			Assert.Equal("Forum", saved.ServiceType);
 			Assert.Null(first.GetLoginData("forum.example").ServiceName);
+
+			// after the add-on's dialogs the window manager's close ends NetID
+			IntPtr handle = IntPtr.Zero;
+			form.Invoke(new MethodInvoker(delegate { handle = form.Handle; }));
+			X11.CloseByWindowManager(handle);
+			Assert.True(ui.Join(10000));
 		}
 
 		[Fact]
