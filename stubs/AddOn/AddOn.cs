@@ -1,9 +1,10 @@
 // Stand-in for the browser add-on, the peer of NetID's listener on TCP 909: it exchanges RSA keys
 // (getpublickey), then sends each command as an encrypted NetIDTransport and reads the replies.
-// Usage: mono AddOn.exe <command> field=value ... [-- <command> field=value ...]
+// Usage: mono AddOn.exe [-aes128] <command> field=value ... [-- <command> field=value ...]
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -20,6 +21,9 @@ namespace AddOn
 		NetworkStream stream;
 		readonly RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(2048);
 		public string ListenerKey;
+		// the transport's Rijndael, asked for in getpublickey: AES256 (a 256-bit block) or AES128
+		public CryptMethod Symmetric = CryptMethod.AES256;
+		int Bits { get { return Symmetric == CryptMethod.AES128 ? 128 : 256; } }
 
 		/// <summary>Connects (retrying until timeoutMs while the port is not listening yet)</summary>
 		public void Connect(string host, int port, int timeoutMs)
@@ -37,7 +41,7 @@ namespace AddOn
 		/// <summary>Key exchange: sends our public key in a plain transport, keeps the listener's key</summary>
 		public string GetPublicKey()
 		{
-			NetIDServerCommand comm = Command("getpublickey", "PublicKey=" + rsa.ToXmlString(false), "AsymetricCryptMethod=1", "SymetricCryptMethod=0");
+			NetIDServerCommand comm = Command("getpublickey", "PublicKey=" + rsa.ToXmlString(false), "AsymetricCryptMethod=1", "SymetricCryptMethod=" + (int)Symmetric);
 			NetIDTransport t = new NetIDTransport();
 			t.Data = Serialize(comm);
 			Write(Serialize(t));
@@ -62,16 +66,16 @@ namespace AddOn
 			return comm;
 		}
 
-		/// <summary>Sends a command encrypted: RSA envelope with the Rijndael key+IV, Rijndael-256 data, SHA1/RSA signature</summary>
+		/// <summary>Sends a command encrypted: RSA envelope with the Rijndael key+IV, Rijndael data, SHA1/RSA signature</summary>
 		public void Send(string command, params string[] fields)
 		{
 			RijndaelManaged sym = new RijndaelManaged();
-			sym.BlockSize = 256; sym.KeySize = 256;
+			sym.BlockSize = Bits; sym.KeySize = Bits;
 			sym.GenerateKey(); sym.GenerateIV();
 			byte[] key = new byte[sym.Key.Length + sym.IV.Length];
 			sym.Key.CopyTo(key, 0); sym.IV.CopyTo(key, sym.Key.Length);
 			NetIDTransport t = new NetIDTransport();
-			t.Data = ServerCryptography.EncryptRijandel(key, Serialize(Command(command, fields)), 256);
+			t.Data = ServerCryptography.EncryptRijandel(key, Serialize(Command(command, fields)), Bits);
 			t.Envelope.Data = ServerCryptography.EncryptRSA(key, ListenerKey);
 			t.Sign.HashType = HashTypes.SHA512;
 			t.Sign.Sign = ServerCryptography.SignDataSHA512RSA(rsa.ToXmlString(true), t.Data);
@@ -117,7 +121,7 @@ namespace AddOn
 			catch (InvalidOperationException) { return null; }
 			if (t.Envelope.Data == null || t.Sign.Sign == null || !ServerCryptography.VerifySignedDataSHA512RSA(ListenerKey, t.Data, t.Sign.Sign)) return null;
 			byte[] key = ServerCryptography.DecryptRSA(t.Envelope.Data, rsa.ToXmlString(true));
-			return (NetIDServerCommand)Deserialize(typeof(NetIDServerCommand), ServerCryptography.DecryptRijandel(key, t.Data, 256));
+			return (NetIDServerCommand)Deserialize(typeof(NetIDServerCommand), ServerCryptography.DecryptRijandel(key, t.Data, Bits));
 		}
 
 		/// <summary>A reply as text: the decrypted command's fields, else the bytes up to the zero tail</summary>
@@ -166,11 +170,13 @@ namespace AddOn
 		static int Main(string[] args)
 		{
 			List<List<string>> commands = new List<List<string>>();
-			foreach (string arg in args)
+			bool aes128 = args.Length > 0 && args[0] == "-aes128";
+			foreach (string arg in aes128 ? args.Skip(1) : args)
 				if (arg == "--" || commands.Count == 0) commands.Add(arg == "--" ? new List<string>() : new List<string> { arg });
 				else commands[commands.Count - 1].Add(arg);
 			using (AddOnClient client = new AddOnClient())
 			{
+				client.Symmetric = aes128 ? CryptMethod.AES128 : CryptMethod.AES256;
 				client.Connect("127.0.0.1", 909, 30000);
 				client.tcp.ReceiveTimeout = 0;
 				Console.WriteLine("getpublickey -> " + client.GetPublicKey());

@@ -20,6 +20,8 @@ namespace NetIDStandIn
     {
         private string folder, publicKey, privateKey;
         private TcpListener listener;
+        private CryptMethod symmetric;
+        private int Bits { get { return symmetric == CryptMethod.AES128 ? 128 : 256; } }
 
         static void Main(string[] args)
         {
@@ -29,10 +31,12 @@ namespace NetIDStandIn
             Thread.Sleep(Timeout.Infinite);
         }
 
-        public static NetIDServer Start(string folder)
+        // symmetric: the transport's Rijndael that the server names in its public key answer
+        public static NetIDServer Start(string folder, CryptMethod symmetric = CryptMethod.AES256)
         {
             NetIDServer s = new NetIDServer();
             s.folder = folder;
+            s.symmetric = symmetric;
             RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(2048);
             s.publicKey = rsa.ToXmlString(false);
             s.privateKey = rsa.ToXmlString(true);
@@ -74,13 +78,13 @@ namespace NetIDStandIn
                         if (cmd.Command != "GetPublicKey") { Send(c, "ERR"); continue; }
                         clientKey = Encoding.UTF8.GetString(Attr(cmd, "PublicKey"));
                         Send(c, Save(Command("PublicKey", "Key", Encoding.UTF8.GetBytes(publicKey),
-                            "AsymetricCryptMethod", Encoding.UTF8.GetBytes("1"), "SymetricCryptMethod", Encoding.UTF8.GetBytes("0"))));
+                            "AsymetricCryptMethod", Encoding.UTF8.GetBytes("1"), "SymetricCryptMethod", Encoding.UTF8.GetBytes(((int)symmetric).ToString()))));
                         continue;
                     }
                     if (clientKey != null && tr.Sign.Sign != null && ServerCryptography.VerifySignedDataSHA512RSA(clientKey, tr.Data, tr.Sign.Sign))
                     {
                         byte[] key = ServerCryptography.DecryptRSA(tr.Envelope.Data, privateKey);
-                        if (key != null) cmd = (NetIDServerCommand)Load(typeof(NetIDServerCommand), ServerCryptography.DecryptRijandel(key, tr.Data, 256));
+                        if (key != null) cmd = (NetIDServerCommand)Load(typeof(NetIDServerCommand), ServerCryptography.DecryptRijandel(key, tr.Data, Bits));
                     }
                     if (cmd == null) { Send(c, "ERR"); continue; }
                     if (cmd.Command == "ShutDown") break;
@@ -169,15 +173,15 @@ namespace NetIDStandIn
             c.Send(ms.ToArray());
         }
 
-        // Encrypts an answer for the client: Rijndael-256 data, its key+IV under the client's RSA key, signed by the server.
+        // Encrypts an answer for the client: Rijndael data, its key+IV under the client's RSA key, signed by the server.
         private byte[] Seal(NetIDServerCommand answer, string clientKey)
         {
             RijndaelManaged r = new RijndaelManaged();
-            r.BlockSize = 256; r.KeySize = 256; r.GenerateKey(); r.GenerateIV();
+            r.BlockSize = Bits; r.KeySize = Bits; r.GenerateKey(); r.GenerateIV();
             byte[] key = new byte[r.Key.Length + r.IV.Length];
             r.Key.CopyTo(key, 0); r.IV.CopyTo(key, r.Key.Length);
             NetIDTransport t = new NetIDTransport();
-            t.Data = ServerCryptography.EncryptRijandel(key, Save(answer), 256);
+            t.Data = ServerCryptography.EncryptRijandel(key, Save(answer), Bits);
             t.Envelope.Data = ServerCryptography.EncryptRSA(key, clientKey);
             t.Sign.HashType = HashTypes.SHA512;
             t.Sign.Sign = ServerCryptography.SignDataSHA512RSA(privateKey, t.Data);

@@ -50,9 +50,10 @@ namespace NetID.Tests
 			addon = Connect();
 		}
 
-		static AddOnClient Connect()
+		static AddOnClient Connect(CryptMethod symmetric = CryptMethod.AES256)
 		{
 			AddOnClient client = new AddOnClient();
+			client.Symmetric = symmetric;
 			client.Connect("127.0.0.1", 909, 30000);
 			Assert.Contains("ServerPublicKey", client.GetPublicKey());
 			Assert.StartsWith("<RSAKeyValue>", client.ListenerKey);
@@ -127,16 +128,18 @@ namespace NetID.Tests
 			Assert.Equal("blue", Field(addon.Decrypt(addon.Call("getadditionaldata", "color=colour_f")), "colour_f"));
 
 			Assert.Equal("OK", Text(addon.Call("saveloginurldata", "servicename=mail.example", "loginurl=http://mail.example/in", "username=u", "password=p")));
+			Assert.Equal("OK", Text(addon.Call("saveloginurldata", "servicename=mail.example", "loginurl=http://mail.example/in", "username=u", "password=p")));
+			Assert.Single(form.idmanagement.GetIDByName("listen1").GetLoginData("mail.example").LoginUrls);
 			addon.Send("getloginfromurl", "servicename=mail.example", "url=http://mail.example/in/");
 			SendFromNotifyWindow("mail.example");
 			NetIDServerCommand url = addon.Decrypt(addon.ReadReply());
 			Assert.Equal("anna", Field(url, "u"));
 			Assert.Equal("s3cret", Field(url, "p"));
 
-			// a second login for the service: the person picks it in ChooseLoginType
+			// a second login for the service: the person picks it in ChooseLoginType; the reply comes in AES128
 			Identity second = IdentityTests.NewIdentity(form.idmanagement, "listen2");
 			second.GetLoginData("mail.example").Login = Encoding.UTF8.GetBytes("bob");
-			using (AddOnClient other = Connect())
+			using (AddOnClient other = Connect(CryptMethod.AES128))
 			{
 				other.Send("login", "servicename=mail.example", "servicetype=WWW", "username=user_f");
 				SendFromNotifyWindow("mail.example");
@@ -157,6 +160,9 @@ namespace NetID.Tests
 			TreeNode node = null;
 			form.Invoke(new MethodInvoker(delegate { node = form.treeView1.Nodes.Cast<TreeNode>().Single(n => n.Text == "listen1"); }));
 			Assert.Contains("shop.example - joe", node.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).Select(n => n.Text));
+			addon.Send("savelogindata", "servicename=empty.example", "username=joe", "password=");
+			Answer<SavingDataRequest>();
+			Assert.Equal("ERR", Text(addon.ReadReply()));
 
 			IdentityTests.NewIdentity(form.idmanagement, "listen2");
 			addon.Send("savelogindata", "servicename=forum.example", "servicetype=Forum", "username=jim", "password=pw2");
@@ -167,6 +173,12 @@ namespace NetID.Tests
 			Assert.Equal("jim", Encoding.UTF8.GetString(saved.Login));
 			Assert.Equal("Forum", saved.ServiceType);
 			Assert.Null(first.GetLoginData("forum.example").ServiceName);
+			addon.Send("savelogindata", "servicename=empty.example", "username=jim", "password=");
+			Answer<SavingDataRequest>();
+			Answer<ChooseIdentity>();
+			Assert.Equal("ERR", Text(addon.ReadReply()));
+			Assert.Null(form.idmanagement.GetIDByName("listen1").GetLoginData("empty.example").ServiceName);
+			Assert.Null(form.idmanagement.GetIDByName("listen2").GetLoginData("empty.example").ServiceName);
 
 			// after the add-on's dialogs the window manager's close ends NetID
 			IntPtr handle = IntPtr.Zero;
@@ -179,13 +191,13 @@ namespace NetID.Tests
 		public void RegisterRepliesWithTheAcceptedGrid()
 		{
 			Start("listen1");
-			addon.Send("register", "servicename=shop.example", "firstname=fn_f", "zip=zip_f", "birthdate=dob_f", "nickname=nick_f", "hobby=hobby_f", "password=pw_f", "publickey=pk_f");
+			addon.Send("register", "servicename=shop.example", "firstname=fn_f", "zip=zip_f", "birthdate=dob_f", "Nickname=nick_f", "hobby=hobby_f", "password=pw_f", "publickey=pk_f");
 			Answer<RegisterChooseIdentity>();
 			string firstname = null;
 			Answer<RegisterAcceptFields>(r =>
 			{
 				firstname = (string)r.proptable[NetID.Globalization.NetIDResourceManager.GetString("_Text_FirstName")];
-				r.proptable["nickname"] = "annie";
+				r.proptable["Nickname"] = "annie";
 			});
 			Assert.Equal("Anna", firstname);
 			NetIDServerCommand reg = addon.Decrypt(addon.ReadReply());

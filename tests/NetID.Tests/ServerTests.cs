@@ -48,11 +48,11 @@ namespace NetID.Tests
 			return so;
 		}
 
-		static void Run(Action<string> test)
+		static void Run(Action<string> test, CryptMethod symmetric = CryptMethod.AES256)
 		{
 			string data = Path.Combine(Path.GetTempPath(), "netidsrv-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(data);
-			NetIDServer srv = NetIDServer.Start(data);
+			NetIDServer srv = NetIDServer.Start(data, symmetric);
 			try { test(data); }
 			finally { srv.Stop(); Directory.Delete(data, true); }
 		}
@@ -119,7 +119,7 @@ namespace NetID.Tests
 				Assert.False(so.Login("1002", "pw1"));
 				Assert.True(so.Login("1002", "pw2"));
 				so.Disconect();
-			});
+			}, CryptMethod.AES128); // a server that names AES128 for the transport
 		}
 
 		[Fact]

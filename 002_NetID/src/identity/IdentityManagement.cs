@@ -548,7 +548,7 @@ namespace NetID.identity
 							{
 								Identity id=GetIDByName(ci.idlist.Text);
 								NetIDStructures.NetIDLoginData logindata=FillOutLoginData(req);
-								if(logindata.ServiceName!=null && logindata.ServiceName!="" && logindata.Login.Length>0 && logindata.Login.Length>0)
+								if(logindata.ServiceName!=null && logindata.ServiceName!="" && logindata.Login.Length>0 && logindata.Password.Length>0)
 								{
 									if(logindata.ServiceType==null || logindata.ServiceType=="")logindata.ServiceType="other";
 									id.AddLoginData(logindata);
@@ -563,7 +563,7 @@ namespace NetID.identity
 					{
 						Identity id=(Identity)_IdentityList[0];
 						NetIDStructures.NetIDLoginData logindata=FillOutLoginData(req);
-						if(logindata.ServiceName!=null && logindata.ServiceName!="" && logindata.ServiceType!=null && logindata.ServiceType!="" && logindata.Login.Length>0 && logindata.Login.Length>0)
+						if(logindata.ServiceName!=null && logindata.ServiceName!="" && logindata.ServiceType!=null && logindata.ServiceType!="" && logindata.Login.Length>0 && logindata.Password.Length>0)
 						{
 							id.AddLoginData(logindata);
 							id.SaveIdentity();
@@ -863,9 +863,7 @@ namespace NetID.identity
 							else
 							{
 								// For unknown fields the grid name is the raw request field.
-								// FindReturnFieldName lowercases only the request side, so this
-								// matches only if that name is already lowercase.
-								ra.Name=FindReturnFieldName(requestedfields,ps.Name);
+								ra.Name=FindReturnFieldName(requestedfields,ps.Name.ToLower());
 							}
 							// A row whose request field cannot be found is left out of the reply.
 							if(ra.Name!=null && ra.Name!="")

@@ -396,7 +396,7 @@ namespace NetID.listener
 						ldata.LoginUrls=new NetIDLoginURL[1];
 						ldata.LoginUrls[0]=url;
 					}
-					else
+					else if(GetLoginUrlData(theurl,ldata)==null)
 					{
 						NetIDLoginURL[] tmp=ldata.LoginUrls;
 						ldata.LoginUrls=new NetIDLoginURL[tmp.Length +1];
@@ -1398,7 +1398,7 @@ namespace NetID.listener
 						{
 							RijndaelManaged SymetricKey=new RijndaelManaged();
 							SymetricKey.BlockSize=128;
-							SymetricKey.KeySize=256;
+							SymetricKey.KeySize=128;
 							SymetricKey.GenerateKey();
 							SymetricKey.GenerateIV();
 

@@ -759,7 +759,7 @@ namespace NetID.server
                                 case CryptMethod.AES128:
                                     System.Security.Cryptography.RijndaelManaged rcp1 = new System.Security.Cryptography.RijndaelManaged();
                                     rcp1.BlockSize = 128;
-                                    rcp1.KeySize = 256;
+                                    rcp1.KeySize = 128;
                                     rcp1.GenerateKey();
                                     rcp1.GenerateIV();
                                     aeskey = this.PutArrayTogether(rcp1.Key, rcp1.IV);
