@@ -28,7 +28,8 @@ namespace NetID.listener
 
 		public void StartListener()
 		{
-			
+			_isrunning=true;
+			listener.Start();
 			thread=new Thread(new ThreadStart(ListenLoop));
             thread.Priority=System.Threading.ThreadPriority.BelowNormal;
 			thread.Start();
@@ -47,8 +48,6 @@ namespace NetID.listener
 			RSACryptoServiceProvider kk=new RSACryptoServiceProvider(2048);
 			this._PublicKey=kk.ToXmlString(false);
 			this._PrivateKey=kk.ToXmlString(true);
-			_isrunning=true;
-			listener.Start();
 			Socket socket=null;
 			while(_isrunning)
 			{
