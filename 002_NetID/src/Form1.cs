@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Flobbster.Windows.Forms;
 using NetIDStructures;
@@ -75,6 +76,8 @@ namespace NetID
 			AdvOperation adv=new AdvOperation();
 			adv.host1=this;
 			adv.LoadAdvList();
+			ShowAdv(adv.GetAdvUrl(1));
+			ShowAdv2(adv.GetAdvUrl(2));
 			adv.StartAdvProcess();
 			netidupdate update=new netidupdate();
 			update.host=this;
@@ -166,10 +169,11 @@ namespace NetID
 		}
 
 		/// <summary>
-		/// Ad 1, in the notify window
+		/// Ad 1, in the notify window, once its own thread has made it
 		/// </summary>
 		public void ShowAdv(string url)
 		{
+			while(idmanagement._NotifyWindow==null || !idmanagement._NotifyWindow.IsHandleCreated) Thread.Sleep(50);
 			idmanagement._NotifyWindow.Invoke(new MethodInvoker(delegate { idmanagement.ShowAdv(url); }));
 		}
 

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using System.Xml.Serialization;
 using ICSharpCode.SharpZipLib.Zip;
 using NetID.operations;
 using NetID.Stubs;
@@ -45,19 +46,12 @@ namespace NetID.Tests
 				}
 		}
 
-		[Fact]
-		public void AdsAreFetchedUnpackedAndShown()
+		// starts NetID as the program does (Form1.StartNetID on its own UI thread) and waits for its window
+		static Form1 Start(out Thread ui)
 		{
-			File.Delete(Bin + "newver.zip");
-			foreach (string id in new[] { "1", "2" })
-				if (Directory.Exists(Bin + "adv/" + id)) Directory.Delete(Bin + "adv/" + id, true);
-			string ads = TempDir();
-			Zip(ads + "1.zip", "start.htm", "<html>ad one</html>");
-			Zip(ads + "2.zip", "start.htm", "<html>ad two</html>");
-			WebServices.Start(ads);
 			Form1 form = null;
 			ManualResetEvent shown = new ManualResetEvent(false);
-			Thread ui = new Thread(delegate ()
+			ui = new Thread(delegate ()
 			{
 				form = new Form1();
 				form.StartNetID("advupdate-pass");
@@ -66,9 +60,26 @@ namespace NetID.Tests
 			});
 			ui.SetApartmentState(ApartmentState.STA);
 			ui.Start();
+			Assert.True(shown.WaitOne(20000));
+			return form;
+		}
+
+		[Fact]
+		public void AdsAreFetchedUnpackedAndShown()
+		{
+			File.Delete(Bin + "newver.zip");
+			new AdvOperation().SaveAdvList(); // no stored ads
+			foreach (string id in new[] { "1", "2" })
+				if (Directory.Exists(Bin + "adv/" + id)) Directory.Delete(Bin + "adv/" + id, true);
+			string ads = TempDir();
+			Zip(ads + "1.zip", "start.htm", "<html>ad one</html>");
+			Zip(ads + "2.zip", "start.htm", "<html>ad two</html>");
+			WebServices.Start(ads);
+			Form1 form = null;
+			Thread ui = null;
 			try
 			{
-				Assert.True(shown.WaitOne(20000));
+				form = Start(out ui);
 				string url1 = Bin + "adv\\1\\start.htm", url2 = Bin + "adv\\2\\start.htm";
 				for (int i = 0; i < 100 && (form.axWebBrowser1.LocationURL != url2
 					|| form.idmanagement._NotifyWindow.axWebBrowser1.LocationURL != url1); i++) Thread.Sleep(200);
@@ -83,9 +94,47 @@ namespace NetID.Tests
 			finally
 			{
 				if (form != null) form.MyClose();
-				ui.Join(10000);
+				if (ui != null) ui.Join(10000);
 				WebServices.Stop();
 				Directory.Delete(ads, true);
+			}
+		}
+
+		[Fact]
+		public void StoredAdsInTheirPeriodAreShownOnTheNextStart()
+		{
+			foreach (string id in new[] { "1", "2" })
+			{
+				Directory.CreateDirectory(Bin + "adv/" + id);
+				File.WriteAllText(Bin + "adv/" + id + "/start.htm", "<html>ad " + id + "</html>");
+			}
+			// no web service answers: only the stored ads; ad 2 then began 60 days ago, past its 30 days
+			try
+			{
+				foreach (int ad2DaysAgo in new[] { 1, 60 })
+				{
+					AdvNum list = new AdvNum { num = 2, events = new[] {
+						new Advertise { FieldId = 1, StartingTime = DateTime.Now.AddDays(-1), period = 30 },
+						new Advertise { FieldId = 2, StartingTime = DateTime.Now.AddDays(-ad2DaysAgo), period = 30 } } };
+					using (StreamWriter w = new StreamWriter(Bin + "adv/settings.dsc"))
+						new XmlSerializer(typeof(AdvNum)).Serialize(w, list);
+					Thread ui;
+					Form1 form = Start(out ui);
+					try
+					{
+						Assert.Equal(Bin + "adv\\1\\start.htm", form.idmanagement._NotifyWindow.axWebBrowser1.LocationURL);
+						Assert.Equal(ad2DaysAgo == 1 ? Bin + "adv\\2\\start.htm" : null, form.axWebBrowser1.LocationURL);
+					}
+					finally
+					{
+						form.MyClose();
+						ui.Join(10000);
+					}
+				}
+			}
+			finally
+			{
+				new AdvOperation().SaveAdvList();
 			}
 		}
 
