@@ -17,7 +17,7 @@ namespace NetID.Tests
 			IdentityManagement idm = new IdentityManagement();
 			idm.EnterPassword(Encoding.UTF8.GetBytes("formpw"));
 			IdentityTests.NewIdentity(idm, "formtest");
-			idm.StopNotifyWnd();
+			IdentityTests.Stop(idm);
 
 			Form1 form = new Form1();
 			ManualResetEvent shown = new ManualResetEvent(false);

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Threading;
+using System.Windows.Forms;
 using NetID.identity;
 using NetIDStructures;
 using Xunit;
@@ -29,6 +31,14 @@ namespace NetID.Tests
 			return id;
 		}
 
+		// ends the notify window that each IdentityManagement runs on a thread of its own, as NetID's close does:
+		// windows left open on many threads make libgdiplus crash now and then
+		internal static void Stop(IdentityManagement idm)
+		{
+			while (idm._NotifyWindow == null || !idm._NotifyWindow.IsHandleCreated) Thread.Sleep(50);
+			idm._NotifyWindow.Invoke(new MethodInvoker(idm.StopNotifyWnd));
+		}
+
 		[Fact]
 		public void SavedIdentityLoadsOnlyWithItsPassword()
 		{
@@ -46,8 +56,9 @@ namespace NetID.Tests
 			IdentityManagement wrong = new IdentityManagement();
 			wrong.LoadIdentities("other");
 			Assert.Null(wrong.GetIDByName("idtest"));
+			foreach (IdentityManagement m in new[] { idm, again, wrong }) Stop(m);
 		}
-			[Fact]
+		[Fact]
 		public void LoginDataFilesPasswordsAndDeletion()
 		{
 			IdentityManagement idm = new IdentityManagement();
@@ -81,6 +92,7 @@ namespace NetID.Tests
 			idm.DeleteIdentity(id);
 			Assert.Null(idm.GetIDByName("filetest"));
 			Assert.False(Directory.Exists(dir + "Data/filetest"));
+			Stop(idm);
 		}
 	}
 }

@@ -29,6 +29,7 @@ namespace NetID.Tests
 			IdentityManagement idm = new IdentityManagement();
 			idm.EnterPassword(Encoding.UTF8.GetBytes(Master));
 			Identity id = IdentityTests.NewIdentity(idm, name); // first save: not registered yet, no backup
+			IdentityTests.Stop(idm);
 			id.Register(number, password, Host(), "2030-01-01");
 			return id;
 		}
