@@ -156,10 +156,16 @@ namespace AddOn
 			return new XmlSerializer(type).Deserialize(new MemoryStream(data));
 		}
 
+		// The message and "</EOT>" go in one write. NetID's listener reads 1023-byte chunks and sees the end only
+		// when "</EOT>" stands whole in a last, shorter chunk: trailing spaces (allowed after the XML root) put it there.
 		void Write(byte[] data)
 		{
-			stream.Write(data, 0, data.Length);
-			stream.Write(EOT, 0, EOT.Length);
+			int rest = (data.Length + EOT.Length) % 1023;
+			MemoryStream ms = new MemoryStream();
+			ms.Write(data, 0, data.Length);
+			for (int i = rest < EOT.Length ? EOT.Length - rest : 0; i > 0; i--) ms.WriteByte((byte)' ');
+			ms.Write(EOT, 0, EOT.Length);
+			stream.Write(ms.GetBuffer(), 0, (int)ms.Length);
 		}
 
 		public void Dispose()
