@@ -57,6 +57,7 @@ namespace NetID.listener
 		/// </summary>
 		private void NotifyWindow_Shown(object sender, EventArgs e)
 		{
+			lock(Application.OpenForms) // the lock under which Mono adds and removes the forms of every thread
 			foreach(Form form in Application.OpenForms)
 			{
 				if(form!=this && form.IsHandleCreated) form.BeginInvoke(new MethodInvoker(delegate { form.Enabled=true; }));
