@@ -167,6 +167,13 @@ namespace NetID.identity
 		/// </summary>
 		private void FillOutNotifyWindowServiceList()
 		{
+			// The list view belongs to the notify window's thread, as a window's messages do on Windows:
+			// under Mono a listener thread that fills it while that thread paints crashes libgdiplus.
+			if(_NotifyWindow.InvokeRequired && _NotifyWindow.IsHandleCreated)
+			{
+				_NotifyWindow.BeginInvoke(new MethodInvoker(FillOutNotifyWindowServiceList));
+				return;
+			}
 			_NotifyWindow.listView1.Items.Clear();
 			foreach(ListenerThread lt in _LoginRequests)
 			{
