@@ -81,19 +81,19 @@ namespace NetID.Tests
 			{
 				form = Start(out ui);
 				string url1 = Bin + "adv\\1\\start.htm", url2 = Bin + "adv\\2\\start.htm";
-				for (int i = 0; i < 100 && (form.axWebBrowser1.LocationURL != url2
-					|| form.idmanagement._NotifyWindow.axWebBrowser1.LocationURL != url1); i++) Thread.Sleep(200);
+				// the ads are shown first, then their list is saved
+				AdvOperation saved = new AdvOperation();
+				for (int i = 0; i < 100 && (form.axWebBrowser1.LocationURL != url2 || form.idmanagement._NotifyWindow.axWebBrowser1.LocationURL != url1
+					|| saved.GetAdvUrl(1) != url1 || saved.GetAdvUrl(2) != url2); i++, saved.LoadAdvList()) Thread.Sleep(200);
 				Assert.Equal(url1, form.idmanagement._NotifyWindow.axWebBrowser1.LocationURL);
 				Assert.Equal(url2, form.axWebBrowser1.LocationURL);
 				Assert.Equal("<html>ad two</html>", File.ReadAllText(Bin + "adv/2/start.htm"));
-				AdvOperation saved = new AdvOperation();
-				saved.LoadAdvList();
 				Assert.Equal(url1, saved.GetAdvUrl(1));
 				Assert.Equal(url2, saved.GetAdvUrl(2));
 			}
 			finally
 			{
-				if (form != null) form.MyClose();
+				if (form != null) IdentityTests.Run(form, form.MyClose);
 				if (ui != null) ui.Join(10000);
 				WebServices.Stop();
 				Directory.Delete(ads, true);
@@ -127,7 +127,7 @@ namespace NetID.Tests
 					}
 					finally
 					{
-						form.MyClose();
+						IdentityTests.Run(form, form.MyClose);
 						ui.Join(10000);
 					}
 				}

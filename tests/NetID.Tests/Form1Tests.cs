@@ -14,7 +14,7 @@ namespace NetID.Tests
 		[Fact]
 		public void StartAsksThePasswordAndListsTheIdentitiesItOpens()
 		{
-			IdentityManagement idm = new IdentityManagement();
+			IdentityManagement idm = IdentityTests.NewManagement();
 			idm.EnterPassword(Encoding.UTF8.GetBytes("formpw"));
 			IdentityTests.NewIdentity(idm, "formtest");
 			IdentityTests.Stop(idm);
@@ -30,13 +30,13 @@ namespace NetID.Tests
 			{
 				Assert.True(shown.WaitOne(30000));
 				TreeNode id = null;
-				form.Invoke(new MethodInvoker(delegate { id = form.treeView1.Nodes.Cast<TreeNode>().Single(n => n.Text == "formtest"); }));
+				IdentityTests.Run(form, delegate { id = form.treeView1.Nodes.Cast<TreeNode>().Single(n => n.Text == "formtest"); });
 				Assert.Equal("WWW", id.Nodes[0].Text);
 				Assert.Equal("mail.example - anna", id.Nodes[0].Nodes[0].Text);
 			}
 			finally
 			{
-				form.MyClose();
+				IdentityTests.Run(form, form.MyClose);
 				Assert.True(ui.Join(10000));
 			}
 		}

@@ -31,29 +31,47 @@ namespace NetID.Tests
 			return id;
 		}
 
-		// ends the notify window that each IdentityManagement runs on a thread of its own, as NetID's close does:
-		// windows left open on many threads make libgdiplus crash now and then
+		// an IdentityManagement once the thread of its notify window has made the window and runs its loop, as NetID's
+		// start waits for it (Form1.ShowAdv): libgdiplus crashes now and then when several threads make windows at once
+		internal static IdentityManagement NewManagement()
+		{
+			IdentityManagement idm = new IdentityManagement();
+			for (int i = 0; i < 200 && (idm._NotifyWindow == null || !idm._NotifyWindow.IsHandleCreated); i++) Thread.Sleep(50);
+			Assert.True(idm._NotifyWindow != null && idm._NotifyWindow.IsHandleCreated, "no notify window");
+			Run(idm._NotifyWindow, delegate { });
+			return idm;
+		}
+
+		// ends the notify window, as NetID's close does, and waits for its thread
 		internal static void Stop(IdentityManagement idm)
 		{
-			while (idm._NotifyWindow == null || !idm._NotifyWindow.IsHandleCreated) Thread.Sleep(50);
-			idm._NotifyWindow.Invoke(new MethodInvoker(idm.StopNotifyWnd));
+			Run(idm._NotifyWindow, idm.StopNotifyWnd);
+			Assert.True(idm.NotifyThread.Join(10000));
+		}
+
+		// runs 'act' on the thread of 'control' and waits for it at most 10 s
+		internal static void Run(Control control, MethodInvoker act)
+		{
+			IAsyncResult done = control.BeginInvoke(act);
+			Assert.True(done.AsyncWaitHandle.WaitOne(10000), "no answer from the thread of a " + control.GetType().Name);
+			control.EndInvoke(done);
 		}
 
 		[Fact]
 		public void SavedIdentityLoadsOnlyWithItsPassword()
 		{
-			IdentityManagement idm = new IdentityManagement();
+			IdentityManagement idm = NewManagement();
 			idm.EnterPassword(Encoding.UTF8.GetBytes("master"));
 			NewIdentity(idm, "idtest");
 
-			IdentityManagement again = new IdentityManagement();
+			IdentityManagement again = NewManagement();
 			again.LoadIdentities("master");
 			Identity loaded = again.GetIDByName("idtest");
 			Assert.NotNull(loaded);
 			Assert.Equal("s3cret", Encoding.UTF8.GetString(loaded.GetLoginData("mail.example").Password));
 			Assert.Equal("Anna", loaded.GetPersonalData().FirstName);
 
-			IdentityManagement wrong = new IdentityManagement();
+			IdentityManagement wrong = NewManagement();
 			wrong.LoadIdentities("other");
 			Assert.Null(wrong.GetIDByName("idtest"));
 			foreach (IdentityManagement m in new[] { idm, again, wrong }) Stop(m);
@@ -61,7 +79,7 @@ namespace NetID.Tests
 		[Fact]
 		public void LoginDataFilesPasswordsAndDeletion()
 		{
-			IdentityManagement idm = new IdentityManagement();
+			IdentityManagement idm = NewManagement();
 			idm.EnterPassword(Encoding.UTF8.GetBytes("files"));
 			Identity id = NewIdentity(idm, "filetest");
 			Assert.Equal(new[] { "WWW" }, id.GetServiceTypeList());

@@ -63,7 +63,7 @@ namespace NetID.Tests
 		public void Dispose()
 		{
 			if (addon != null) addon.Dispose();
-			if (form != null && !form.IsDisposed) form.MyClose();
+			if (form != null && !form.IsDisposed) IdentityTests.Run(form, form.MyClose);
 			if (ui != null) ui.Join(10000);
 			Application.ThreadException -= logPaintError;
 		}
@@ -77,7 +77,7 @@ namespace NetID.Tests
 				try { dlg = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.IsHandleCreated && f.Visible); }
 				catch (InvalidOperationException) { } // the list changed while read
 				if (dlg == null) continue;
-				dlg.Invoke(new MethodInvoker(delegate { if (act != null) act(dlg); dlg.DialogResult = DialogResult.OK; }));
+				IdentityTests.Run(dlg, delegate { if (act != null) act(dlg); dlg.DialogResult = DialogResult.OK; });
 				return dlg;
 			}
 			throw new TimeoutException(typeof(T).Name);
@@ -89,7 +89,7 @@ namespace NetID.Tests
 			NotifyWindow nw = form.idmanagement._NotifyWindow;
 			ListViewItem item = null;
 			for (int i = 0; i < 100 && item == null; i++, Thread.Sleep(100))
-				nw.Invoke(new MethodInvoker(delegate { item = nw.listView1.Items.Cast<ListViewItem>().FirstOrDefault(it => it.Text == service); }));
+				IdentityTests.Run(nw, delegate { item = nw.listView1.Items.Cast<ListViewItem>().FirstOrDefault(it => it.Text == service); });
 			Assert.NotNull(item);
 			nw.BeginInvoke(new MethodInvoker(delegate { item.Selected = true; nw.host.SendLoginData(new[] { (ListenerThread)item.Tag }, "login"); }));
 		}
@@ -158,7 +158,7 @@ namespace NetID.Tests
 			Identity first = form.idmanagement.GetIDByName("listen1");
 			Assert.Equal("pw1", Encoding.UTF8.GetString(first.GetLoginData("shop.example").Password));
 			TreeNode node = null;
-			form.Invoke(new MethodInvoker(delegate { node = form.treeView1.Nodes.Cast<TreeNode>().Single(n => n.Text == "listen1"); }));
+			IdentityTests.Run(form, delegate { node = form.treeView1.Nodes.Cast<TreeNode>().Single(n => n.Text == "listen1"); });
 			Assert.Contains("shop.example - joe", node.Nodes.Cast<TreeNode>().SelectMany(n => n.Nodes.Cast<TreeNode>()).Select(n => n.Text));
 			addon.Send("savelogindata", "servicename=empty.example", "username=joe", "password=");
 			Answer<SavingDataRequest>();
@@ -182,7 +182,7 @@ namespace NetID.Tests
 
 			// after the add-on's dialogs the window manager's close ends NetID
 			IntPtr handle = IntPtr.Zero;
-			form.Invoke(new MethodInvoker(delegate { handle = form.Handle; }));
+			IdentityTests.Run(form, delegate { handle = form.Handle; });
 			X11.CloseByWindowManager(handle);
 			Assert.True(ui.Join(10000));
 		}

@@ -26,7 +26,7 @@ namespace NetID.Tests
 
 		static Identity Registered(string name, string number, string password)
 		{
-			IdentityManagement idm = new IdentityManagement();
+			IdentityManagement idm = IdentityTests.NewManagement();
 			idm.EnterPassword(Encoding.UTF8.GetBytes(Master));
 			Identity id = IdentityTests.NewIdentity(idm, name); // first save: not registered yet, no backup
 			IdentityTests.Stop(idm);
