@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Xml;
 using System.Xml.Serialization;
 using NetID.server;
 using NetIDStructures;
@@ -124,7 +125,7 @@ namespace AddOn
 			return (NetIDServerCommand)Deserialize(typeof(NetIDServerCommand), ServerCryptography.DecryptRijandel(key, t.Data, Bits));
 		}
 
-		/// <summary>A reply as text: the decrypted command's fields, else the bytes up to the zero tail</summary>
+		/// <summary>A reply as text: the decrypted command's fields, else the bytes as text</summary>
 		public string Show(byte[] reply)
 		{
 			if (reply == null) return "(connection closed)";
@@ -139,7 +140,7 @@ namespace AddOn
 
 		static string Text(byte[] b)
 		{
-			return Encoding.UTF8.GetString(b).TrimEnd('\0');
+			return Encoding.UTF8.GetString(b);
 		}
 
 		static byte[] Serialize(object o)
@@ -151,21 +152,17 @@ namespace AddOn
 			return ms.ToArray();
 		}
 
+		// read as a strict XML reader does: nothing but white space may follow the root element
 		static object Deserialize(Type type, byte[] data)
 		{
-			return new XmlSerializer(type).Deserialize(new MemoryStream(data));
+			return new XmlSerializer(type).Deserialize(XmlReader.Create(new MemoryStream(data)));
 		}
 
-		// The message and "</EOT>" go in one write. NetID's listener reads 1023-byte chunks and sees the end only
-		// when "</EOT>" stands whole in a last, shorter chunk: trailing spaces (allowed after the XML root) put it there.
+		// The message, then "</EOT>"
 		void Write(byte[] data)
 		{
-			int rest = (data.Length + EOT.Length) % 1023;
-			MemoryStream ms = new MemoryStream();
-			ms.Write(data, 0, data.Length);
-			for (int i = rest < EOT.Length ? EOT.Length - rest : 0; i > 0; i--) ms.WriteByte((byte)' ');
-			ms.Write(EOT, 0, EOT.Length);
-			stream.Write(ms.GetBuffer(), 0, (int)ms.Length);
+			stream.Write(data, 0, data.Length);
+			stream.Write(EOT, 0, EOT.Length);
 		}
 
 		public void Dispose()

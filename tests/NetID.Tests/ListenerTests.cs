@@ -68,8 +68,8 @@ namespace NetID.Tests
 			Application.ThreadException -= logPaintError;
 		}
 
-		// Answers a dialog as a person would: waits for it, lets 'act' set its fields, then presses OK
-		internal static T Answer<T>(Action<T> act = null) where T : Form
+		// Answers a dialog as a person would: waits for it, lets 'act' set its fields, then presses OK (or 'result')
+		internal static T Answer<T>(Action<T> act = null, DialogResult result = DialogResult.OK) where T : Form
 		{
 			for (int i = 0; i < 300; i++, Thread.Sleep(100))
 			{
@@ -77,20 +77,28 @@ namespace NetID.Tests
 				try { dlg = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.IsHandleCreated && f.Visible); }
 				catch (InvalidOperationException) { } // the list changed while read
 				if (dlg == null) continue;
-				IdentityTests.Run(dlg, delegate { if (act != null) act(dlg); dlg.DialogResult = DialogResult.OK; });
+				IdentityTests.Run(dlg, delegate { if (act != null) act(dlg); dlg.DialogResult = result; });
 				return dlg;
 			}
 			throw new TimeoutException(typeof(T).Name);
+		}
+
+		// The notify window's item for 'service' once it is (or is no longer, 'listed' false) in the list
+		internal static ListViewItem Pending(IdentityManagement idm, string service, bool listed = true)
+		{
+			NotifyWindow nw = idm._NotifyWindow;
+			ListViewItem item = null;
+			for (int i = 0; i < 100 && (item != null) != listed; i++, Thread.Sleep(100))
+				IdentityTests.Run(nw, delegate { item = nw.listView1.Items.Cast<ListViewItem>().FirstOrDefault(it => it.Text == service); });
+			Assert.Equal(listed, item != null);
+			return item;
 		}
 
 		// Picks the pending request for 'service' in the notify window and sends it
 		void SendFromNotifyWindow(string service)
 		{
 			NotifyWindow nw = form.idmanagement._NotifyWindow;
-			ListViewItem item = null;
-			for (int i = 0; i < 100 && item == null; i++, Thread.Sleep(100))
-				IdentityTests.Run(nw, delegate { item = nw.listView1.Items.Cast<ListViewItem>().FirstOrDefault(it => it.Text == service); });
-			Assert.NotNull(item);
+			ListViewItem item = Pending(form.idmanagement, service);
 			nw.BeginInvoke(new MethodInvoker(delegate { item.Selected = true; nw.host.SendLoginData(new[] { (ListenerThread)item.Tag }, "login"); }));
 		}
 
@@ -104,14 +112,55 @@ namespace NetID.Tests
 			return addon.Show(reply);
 		}
 
+		static byte[] Xml(object o)
+		{
+			MemoryStream ms = new MemoryStream();
+			new System.Xml.Serialization.XmlSerializer(o.GetType()).Serialize(ms, o);
+			return ms.ToArray();
+		}
+
 		[Fact]
-		public void CheckDomainAnswersForStoredServicesAndShutdownCloses()
+		public void CheckDomainShutdownAndMessageFraming()
 		{
 			Start("listen1");
 			Assert.Equal("OK", Text(addon.Call("checkdomain", "servicename=mail.example", "servicetype=WWW")));
 			Assert.Null(addon.Call("shutdown"));
 			using (AddOnClient other = Connect())
 				Assert.Equal("ERR", other.Show(other.Call("checkdomain", "servicename=other.example", "servicetype=WWW")));
+
+			// a pending login leaves the notify window when its add-on closes the connection
+			using (AddOnClient other = Connect())
+			{
+				other.Send("login", "servicename=mail.example", "servicetype=WWW", "username=user_f");
+				Pending(form.idmanagement, "mail.example");
+			}
+			Pending(form.idmanagement, "mail.example", false);
+
+			// the end marker split across two reads
+			NetIDServerCommand key = new NetIDServerCommand();
+			key.Command = "getpublickey";
+			key.Attributes = new NetIDServerAttribute[3];
+			string[] fields = { "PublicKey", new System.Security.Cryptography.RSACryptoServiceProvider(1024).ToXmlString(false), "AsymetricCryptMethod", "1", "SymetricCryptMethod", "0" };
+			for (int i = 0; i < 3; i++)
+			{
+				key.Attributes[i].RequestedField = fields[2 * i];
+				key.Attributes[i].ReturnField = Encoding.UTF8.GetBytes(fields[2 * i + 1]);
+			}
+			NetIDTransport t = new NetIDTransport();
+			t.Data = Xml(key);
+			byte[] message = Xml(t).Concat(Encoding.ASCII.GetBytes("</E")).ToArray();
+			using (TcpClient raw = new TcpClient("127.0.0.1", 909))
+			{
+				NetworkStream stream = raw.GetStream();
+				stream.ReadTimeout = 10000;
+				stream.Write(message, 0, message.Length);
+				Thread.Sleep(500);
+				stream.Write(Encoding.ASCII.GetBytes("OT>"), 0, 3);
+				byte[] reply = new byte[8192];
+				int n = 0, got = 1;
+				while (got > 0 && !Encoding.UTF8.GetString(reply, 0, n).EndsWith("</EOT>")) n += got = stream.Read(reply, n, reply.Length - n);
+				Assert.Contains("ServerPublicKey", Encoding.UTF8.GetString(reply, 0, n));
+			}
 		}
 
 		[Fact]
@@ -145,6 +194,10 @@ namespace NetID.Tests
 				SendFromNotifyWindow("mail.example");
 				Answer<ChooseLoginType>(c => c.comboBox1.SelectedItem = "bob");
 				Assert.Equal("bob", Field(other.Decrypt(other.ReadReply()), "user_f"));
+				// the person cancels the choice of login for a URL
+				other.Send("saveloginurldata", "servicename=mail.example", "loginurl=http://mail.example/other", "username=u");
+				Answer<ChooseLoginType>(null, DialogResult.Cancel);
+				Assert.Equal("ERR", other.Show(other.ReadReply()));
 			}
 		}
 

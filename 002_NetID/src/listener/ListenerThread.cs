@@ -114,17 +114,9 @@ namespace NetID.listener
 					reccounter=_worksocket.Receive(byteBuffer, byteBuffer.Length,0);
 					if(reccounter==0) return false;
 
-					strReceivedData=System.Text.Encoding.UTF8.GetString(byteBuffer);
-					if(strReceivedData.IndexOf("</EOT>")>-1 && reccounter<byteBuffer.Length)
-						end=true;
-
-
 					if(bigbuffer==null)
 					{
-						if(end)
-							bigbuffer=new byte[reccounter-6];
-						else
-							bigbuffer=new byte[reccounter];
+						bigbuffer=new byte[reccounter];
 						for(int i=0;i<bigbuffer.Length;i++)
 						{
 							bigbuffer[i]=byteBuffer[i];
@@ -133,28 +125,23 @@ namespace NetID.listener
 					else
 					{
 						byte[] tempbuffer=bigbuffer;
-						if(end)
+						bigbuffer=new byte[tempbuffer.Length + reccounter];
+						
+						tempbuffer.CopyTo(bigbuffer,0);
+				
+						for(int i=0;i<reccounter;i++)
 						{
-							bigbuffer=new byte[tempbuffer.Length + reccounter-6];
-							
-							tempbuffer.CopyTo(bigbuffer,0);
-					
-							for(int i=0;i<reccounter-6;i++)
-							{
-								bigbuffer[tempbuffer.Length+i]=byteBuffer[i];
-							}
+							bigbuffer[tempbuffer.Length+i]=byteBuffer[i];
 						}
-						else
-						{
-							bigbuffer=new byte[tempbuffer.Length + reccounter];
-							
-							tempbuffer.CopyTo(bigbuffer,0);
-					
-							for(int i=0;i<reccounter;i++)
-							{
-								bigbuffer[tempbuffer.Length+i]=byteBuffer[i];
-							}
-						}
+					}
+
+					// the end marker may straddle two chunks: look for it from 6 bytes before this chunk (ASCII keeps one char a byte)
+					int from=Math.Max(0,bigbuffer.Length-reccounter-6);
+					strReceivedData=System.Text.Encoding.ASCII.GetString(bigbuffer,from,bigbuffer.Length-from);
+					if(strReceivedData.IndexOf("</EOT>")>-1)
+					{
+						end=true;
+						System.Array.Resize(ref bigbuffer,from+strReceivedData.IndexOf("</EOT>"));
 					}
 
 					bytecounter=bytecounter+reccounter;
@@ -369,6 +356,12 @@ namespace NetID.listener
 								}
 							}
 						}
+					}
+
+					if(ldata==null)
+					{
+						SendData(System.Text.Encoding.UTF8.GetBytes("ERR"));
+						return true;
 					}
 
 					NetIDLoginURL url=GetLoginUrlData(theurl,ldata);
@@ -758,6 +751,8 @@ namespace NetID.listener
 				
 				this.SendData(System.Text.Encoding.UTF8.GetBytes(respo));
 			}
+			else
+				this.SendData(System.Text.Encoding.UTF8.GetBytes("ERR"));
 		}
 
 		private bool SendAdditionalData(NetIDServerCommand comm)
@@ -1114,6 +1109,7 @@ namespace NetID.listener
 			}
 			catch
 			{
+				SendData(System.Text.Encoding.UTF8.GetBytes("ERR"));
 			}
 		}
 
@@ -1218,7 +1214,7 @@ namespace NetID.listener
 						ser.Serialize(writer, NetIDCommand);
 						writer.Close();
 
-						SendData(strm.GetBuffer());
+						SendData(strm.ToArray());
 						return true;
 					}
 				}
@@ -1239,7 +1235,7 @@ namespace NetID.listener
 				writer.Close();
 
 
-				return stream.GetBuffer();
+				return stream.ToArray();
 			}
 			catch
 			{
@@ -1430,7 +1426,7 @@ namespace NetID.listener
 				TransporSerializer.Serialize(writer, req);
 				writer.Close();
 
-				return stream.GetBuffer();
+				return stream.ToArray();
 			}
 
 			return null;
