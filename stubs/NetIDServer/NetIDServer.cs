@@ -10,6 +10,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Xml;
 using System.Xml.Serialization;
 using NetID.server;
 using NetIDStructures;
@@ -161,16 +162,11 @@ namespace NetIDStandIn
 
         private static void Send(Socket c, string reply) { Send(c, Encoding.UTF8.GetBytes(reply)); }
 
-        // Reply and "</EOT>" go in one Send. The client reads 1023-byte chunks and wants "</EOT>" whole in one
-        // chunk, so trailing spaces (allowed after the XML root) keep it from straddling two chunks.
+        // The reply, then "</EOT>"
         private static void Send(Socket c, byte[] reply)
         {
-            int rest = (reply.Length + 6) % 1023, pad = rest > 0 && rest < 6 ? 6 - rest : 0;
-            MemoryStream ms = new MemoryStream();
-            ms.Write(reply, 0, reply.Length);
-            for (int i = 0; i < pad; i++) ms.WriteByte((byte)' ');
-            ms.Write(Encoding.ASCII.GetBytes("</EOT>"), 0, 6);
-            c.Send(ms.ToArray());
+            c.Send(reply);
+            c.Send(Encoding.ASCII.GetBytes("</EOT>"));
         }
 
         // Encrypts an answer for the client: Rijndael data, its key+IV under the client's RSA key, signed by the server.
@@ -226,9 +222,10 @@ namespace NetIDStandIn
             return new byte[0];
         }
 
+        // read as a strict XML reader does: nothing but white space may follow the root element
         private static object Load(Type type, byte[] xml)
         {
-            return new XmlSerializer(type).Deserialize(new MemoryStream(xml));
+            return new XmlSerializer(type).Deserialize(XmlReader.Create(new MemoryStream(xml)));
         }
 
         private static byte[] Save(object o)

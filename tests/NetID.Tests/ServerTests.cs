@@ -1,8 +1,12 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Xml.Serialization;
 using NetID.identity;
 using NetID.server;
 using NetIDStandIn;
@@ -86,6 +90,50 @@ namespace NetID.Tests
 				Assert.Equal("s3cret", Encoding.UTF8.GetString(restored.GetLoginData("mail.example").Password));
 				so.Disconect();
 			});
+		}
+
+		// a server on 1975 that answers one connection's first message with 'writes', 300 ms apart, then closes
+		static void ServerAnswers(params string[] writes)
+		{
+			TcpListener fake = new TcpListener(IPAddress.Loopback, 1975);
+			fake.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+			fake.Start();
+			new Thread(delegate ()
+			{
+				using (Socket c = fake.AcceptSocket())
+				{
+					fake.Stop();
+					byte[] buf = new byte[65536];
+					int n = 0, got = 1;
+					while (got > 0 && !Encoding.UTF8.GetString(buf, 0, n).EndsWith("</EOT>")) n += got = c.Receive(buf, n, buf.Length - n, SocketFlags.None);
+					foreach (string w in writes) { c.Send(Encoding.UTF8.GetBytes(w)); Thread.Sleep(300); }
+				}
+			}).Start();
+		}
+
+		[Fact]
+		public void KeyExchangeReadsMarkersSplitAcrossReadsAndRefusesAnUnreadableReply()
+		{
+			NetIDServerCommand key = new NetIDServerCommand();
+			key.Command = "PublicKey";
+			key.Attributes = new NetIDServerAttribute[3];
+			string[] fields = { "Key", new RSACryptoServiceProvider(1024).ToXmlString(false), "AsymetricCryptMethod", "1", "SymetricCryptMethod", "0" };
+			for (int i = 0; i < 3; i++)
+			{
+				key.Attributes[i].RequestedField = fields[2 * i];
+				key.Attributes[i].ReturnField = Encoding.UTF8.GetBytes(fields[2 * i + 1]);
+			}
+			MemoryStream xml = new MemoryStream();
+			new XmlSerializer(typeof(NetIDServerCommand)).Serialize(xml, key);
+			ServerAnswers("</Pi", "ng>" + Encoding.UTF8.GetString(xml.ToArray()) + "</E", "OT>");
+			ServerOperation so = new ServerOperation();
+			Assert.True(so.ConnectToServer("127.0.0.1"));
+			Assert.True(so.GetPublicKey());
+
+			ServerAnswers("no command</EOT>");
+			so = new ServerOperation();
+			Assert.True(so.ConnectToServer("127.0.0.1"));
+			Assert.False(so.GetPublicKey());
 		}
 
 		[Fact]

@@ -97,7 +97,8 @@ namespace NetID.server
                 Socket tempSocket =
                     new Socket(ipe.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 
-                tempSocket.Connect(ipe);
+                try { tempSocket.Connect(ipe); }
+                catch { tempSocket.Close(); continue; }
                     
                 if(tempSocket.Connected)
                 {
@@ -132,42 +133,37 @@ namespace NetID.server
                         {
                             got = _worksocket.Receive(dat, dat.Length, 0);
                             if (got == 0) return null;
-                            stringret = "";
-                            stringret = System.Text.Encoding.UTF8.GetString(dat, 0, got);
-
-                            if (stringret.IndexOf("</Ping>") > -1)
-                            {
-                                while (stringret.IndexOf("</Ping>") > -1) stringret = stringret.Remove(stringret.IndexOf("</Ping>"), 7);
-                                int i = System.Text.Encoding.UTF8.GetBytes(stringret, 0, stringret.Length, dat, 0);
-                                got = i;
-                            }
-
-                            if (stringret.IndexOf("</EOT>") > -1) isend = true;
                             total += got;
                             if (retdata == null)
                             {
-                                if (isend) retdata = new byte[got - 6];
-                                else retdata = new byte[got];
+                                retdata = new byte[got];
                                 for (int i = 0; i < retdata.Length; i++)
                                     retdata[i] = dat[i];
                             }
                             else
                             {
                                 byte[] tmpback = retdata;
-                                if (isend)
-                                {
-                                    retdata = new byte[tmpback.Length + got - 6];
-                                    tmpback.CopyTo(retdata, 0);
-                                    for (int i = 0; i < (got - 6); i++)
-                                        retdata[tmpback.Length + i] = dat[i];
-                                }
-                                else
-                                {
-                                    retdata = new byte[tmpback.Length + got];
-                                    tmpback.CopyTo(retdata, 0);
-                                    for (int i = 0; i < got; i++)
-                                        retdata[tmpback.Length + i] = dat[i];
-                                }
+                                retdata = new byte[tmpback.Length + got];
+                                tmpback.CopyTo(retdata, 0);
+                                for (int i = 0; i < got; i++)
+                                    retdata[tmpback.Length + i] = dat[i];
+                            }
+
+                            // a marker may straddle two chunks: look from 6 bytes before this chunk (ASCII keeps one char a byte)
+                            int from = Math.Max(0, retdata.Length - got - 6);
+                            stringret = System.Text.Encoding.ASCII.GetString(retdata, from, retdata.Length - from);
+                            while (stringret.IndexOf("</Ping>") > -1)
+                            {
+                                int ping = from + stringret.IndexOf("</Ping>");
+                                Array.Copy(retdata, ping + 7, retdata, ping, retdata.Length - ping - 7);
+                                Array.Resize(ref retdata, retdata.Length - 7);
+                                stringret = stringret.Remove(stringret.IndexOf("</Ping>"), 7);
+                            }
+
+                            if (stringret.IndexOf("</EOT>") > -1)
+                            {
+                                isend = true;
+                                Array.Resize(ref retdata, from + stringret.IndexOf("</EOT>"));
                             }
 
                         } while (!isend && total < (1024 * 10000));
@@ -188,7 +184,7 @@ namespace NetID.server
                 TextWriter tx = new StreamWriter(ms);
                 xse.Serialize(tx, comm);
                 tx.Close();
-                return ms.GetBuffer();    
+                return ms.ToArray();    
             }
             catch { return null; }
         }
@@ -605,13 +601,13 @@ namespace NetID.server
             xs.Serialize(writer, comm);
             writer.Close();
             NetIDTransport transp; transp.Envelope = new PublicEnvelope(); transp.Sign = new NetIDSign();
-            transp.Data = w.GetBuffer();
+            transp.Data = w.ToArray();
             XmlSerializer xs1 = new XmlSerializer(typeof(NetIDTransport));
             MemoryStream w1 = new MemoryStream();
             TextWriter writer1 = new StreamWriter(w1);
             xs1.Serialize(writer1, transp);
             writer1.Close();
-            byte[] send = w1.GetBuffer();
+            byte[] send = w1.ToArray();
             if (send != null)
             {
                 byte[] resp = this.SendData(send);
@@ -645,7 +641,7 @@ namespace NetID.server
                             else return false;
                         }
                     }
-                    else return true;
+                    else return false;
                 }
             }
             return false;
@@ -783,7 +779,7 @@ namespace NetID.server
                         TextWriter writer = new StreamWriter(w);
                         xs.Serialize(writer, rets);
                         writer.Close();
-                        return w.GetBuffer();
+                        return w.ToArray();
             }
             return null;
         }
