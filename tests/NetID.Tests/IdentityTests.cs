@@ -4,6 +4,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using NetID.identity;
+using NetID.listener;
 using NetIDStructures;
 using Xunit;
 
@@ -58,6 +59,21 @@ namespace NetID.Tests
 		}
 
 		[Fact]
+		public void NotifyWindowListsRegisterRequests()
+		{
+			IdentityManagement idm = NewManagement();
+			ListenerThread request = new ListenerThread(idm, null);
+			request.ServiceRequest = new NetIDServiceRequest();
+			request.ServiceRequest.ServiceName = "register.example";
+			request.commandsList.Add("register");
+			idm.AddLoginRequestToList(request);
+			ListenerTests.Pending(idm, "register.example");
+			idm.RemoveLoginRequestFromList(request);
+			ListenerTests.Pending(idm, "register.example", false);
+			Stop(idm);
+		}
+
+		[Fact]
 		public void SavedIdentityLoadsOnlyWithItsPassword()
 		{
 			IdentityManagement idm = NewManagement();
@@ -82,11 +98,14 @@ namespace NetID.Tests
 			IdentityManagement idm = NewManagement();
 			idm.EnterPassword(Encoding.UTF8.GetBytes("files"));
 			Identity id = NewIdentity(idm, "filetest");
+			string dir = AppDomain.CurrentDomain.BaseDirectory;
+			using (new FileStream(dir + "Data/filetest/filetest.idt", FileMode.Open, FileAccess.Read, FileShare.None))
+				Assert.False(id.SaveIdentity());
+			Assert.True(id.SaveIdentity());
 			Assert.Equal(new[] { "WWW" }, id.GetServiceTypeList());
 			id.RemoveLoginData(id.GetLoginData("mail.example"));
 			Assert.Equal(0, id.GetLoginDataCount());
 
-			string dir = AppDomain.CurrentDomain.BaseDirectory;
 			byte[] content = Encoding.UTF8.GetBytes("a file of the identity");
 			File.WriteAllBytes(dir + "report.txt", content);
 			NetIDOtherDataFileList etr = new NetIDOtherDataFileList();
@@ -102,6 +121,15 @@ namespace NetID.Tests
 			id.RemoveOtherDataFile(second);
 			Assert.False(File.Exists(dir + "Data/filetest/Files/" + second.FileName));
 			Assert.Single(id.GetOtherDataFiles());
+			foreach (string name in new[] { "notes.jpeg", "ab" })
+			{
+				File.WriteAllBytes(dir + name, content);
+				etr.FileName = name;
+				id.AddOtherDataFile(etr, dir + name);
+				id.AddOtherDataFile(etr, dir + name);
+			}
+			Assert.Matches(@"^notes\d+\.jpeg$", ((NetIDOtherDataFileList)id.GetOtherDataFiles()[2]).FileName);
+			Assert.Matches(@"^ab\d+$", ((NetIDOtherDataFileList)id.GetOtherDataFiles()[4]).FileName);
 
 			string password = id.GeneratePassword();
 			Assert.InRange(password.Length, 12, 29);

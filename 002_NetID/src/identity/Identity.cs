@@ -148,8 +148,8 @@ namespace NetID.identity
             {
 
                 string newfilename = etr.FileName;
-                string ext = etr.FileName.Substring(etr.FileName.Length-4,4);
-                string basestring = etr.FileName.Substring(0, etr.FileName.Length - 4);
+                string ext = Path.GetExtension(etr.FileName);
+                string basestring = etr.FileName.Substring(0, etr.FileName.Length - ext.Length);
 
                 Random random = new Random();
                 while (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "Data\\" + _IdentityName + "\\Files\\" + newfilename) == true)
@@ -167,34 +167,39 @@ namespace NetID.identity
 
         
 
-        public void RemoveOtherDataFile(NetIDOtherDataFileList etr)
+        public bool RemoveOtherDataFile(NetIDOtherDataFileList etr)
         {
             try
             {
                 File.Delete(AppDomain.CurrentDomain.BaseDirectory + "Data\\" + _IdentityName + "\\Files\\" + etr.FileName);
                 this._OtherDataFiles.Remove(etr);
+                return true;
             }
             catch { }
+            return false;
         }
-        public void RemoveOtherDataFile(int pos)
+        public bool RemoveOtherDataFile(int pos)
         {
             try
             {
                 NetIDOtherDataFileList etr = (NetIDOtherDataFileList)this._OtherDataFiles[pos];
                 File.Delete(AppDomain.CurrentDomain.BaseDirectory + "Data\\" + _IdentityName + "\\Files\\" + etr.FileName);
                 this._OtherDataFiles.Remove(etr);
+                return true;
             }
             catch { }
+            return false;
         }
 
-        public void SaveFileToDisc(NetIDOtherDataFileList etr, string destinationfolder)
+        public bool SaveFileToDisc(NetIDOtherDataFileList etr, string destinationfolder)
         {
             try
             {
                 IdentityEncyption encrypter = new IdentityEncyption();
-                encrypter.DecryptFile(AppDomain.CurrentDomain.BaseDirectory + "Data\\" + _IdentityName + "\\Files\\" + etr.FileName, destinationfolder + "\\" + etr.FileName, _PassHash.Hash, _cryptmethod);
+                return encrypter.DecryptFile(AppDomain.CurrentDomain.BaseDirectory + "Data\\" + _IdentityName + "\\Files\\" + etr.FileName, destinationfolder + "\\" + etr.FileName, _PassHash.Hash, _cryptmethod);
             }
             catch { }
+            return false;
         }
         //-------------------- END - OTHER DATA FUNCTIONS----------------------
         //--------------------------------------------------------------------
@@ -279,7 +284,7 @@ namespace NetID.identity
         {
             _LoginData.RemoveAt(pos);
         }
-        public void SaveIdentity()
+        public bool SaveIdentity()
         {
             if ((this._IdentityPath == null)||(this._IdentityPath == ""))
             {
@@ -291,7 +296,7 @@ namespace NetID.identity
                 
             }
 
-            SerializeIdentity(true);
+            return SerializeIdentity(true);
         }
 
         private bool SerializeIdentity(bool backuptoserver)
@@ -490,6 +495,11 @@ namespace NetID.identity
                 for (int i = 0; i < datapacket.OtherStrings.Length; i++)
                     _OtherDataText.Add(datapacket.OtherStrings[i]);
 
+                _OtherDataFiles.Clear();
+                for (int i = 0; i < datapacket.OtherFiles.Length; i++)
+                    if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "Data\\" + _IdentityName + "\\Files\\" + datapacket.OtherFiles[i].FileName) == true)
+                        _OtherDataFiles.Add(datapacket.OtherFiles[i]);
+
                 return true;
             }
             catch
@@ -610,19 +620,19 @@ namespace NetID.identity
 
         private void PerformBackupData()
         {
-            byte[] databackup = new byte[this.backupdata.Length];
-            this.backupdata.CopyTo(databackup, 0);
             try
             {
                 lock (this.lockbackup)
                 {
+                    byte[] databackup = new byte[this.backupdata.Length];
+                    this.backupdata.CopyTo(databackup, 0);
                     NetID.server.ServerOperation server = new NetID.server.ServerOperation(System.Text.ASCIIEncoding.UTF8.GetString(this._PersonalData.Keys.PublicKey), System.Text.ASCIIEncoding.UTF8.GetString(this._PersonalData.Keys.PrivateKey));
                     if (server.ConnectToServer(this._AuthHost.AuthHostIP) == true)
                         if (server.GetPublicKey() == true)
                             if (server.Login(this._NetIDNumber, this._PersonalData.ServerPassword) == true)
                             {
-                                server.BackupData(databackup);
-                                this._PersonalData.LastBackupDataDate = DateTime.Now.ToString();
+                                if (server.BackupData(databackup))
+                                    this._PersonalData.LastBackupDataDate = DateTime.Now.ToString();
                             }
                     server.Disconect();
                     server = null;

@@ -159,7 +159,7 @@ namespace NetID.identity
 			_RegisterRequests.Remove(loginrequest);
 			_Requests.Remove(loginrequest);
 			FillOutNotifyWindowServiceList();
-			HideNotifyWindow();
+			if(_LoginRequests.Count==0 && _RegisterRequests.Count==0) HideNotifyWindow();
 		}
 
 		/// <summary>
@@ -187,6 +187,7 @@ namespace NetID.identity
 				ListViewItem item=new ListViewItem();
 				item.Text=lt.ServiceRequest.ServiceName;
 				item.Tag=lt;
+				_NotifyWindow.listView1.Items.Add(item);
 			}
 		}
 
@@ -292,18 +293,20 @@ namespace NetID.identity
 		/// This function delete the given identity from the identity array, and delete fromthe hard disk
 		/// </summary>
 		/// <param name="id"></param>
-		public void DeleteIdentity(Identity id)
+		/// <returns>false when the folder could not be deleted</returns>
+		public bool DeleteIdentity(Identity id)
 		{
 			try
 			{
 				// The identity folder is Data\<IdentityName> under the application base directory,
 				// deleted recursively. The identity leaves the list only if that deletion
-				// succeeds. Any failure is swallowed and leaves both the disk and the list
-				// unchanged.
+				// succeeds. A failure leaves the identity in the list and returns false.
 				Directory.Delete(AppDomain.CurrentDomain.BaseDirectory+"Data\\"+id.IdentityName,true);
 				_IdentityList.Remove(id);
+				return true;
 			}
 			catch{}
+			return false;
 		}
 		public void EnterPassword(byte[] password)
 		{
