@@ -28,55 +28,66 @@ namespace NetID
                 string fullExtractLocation = Path.GetFullPath(extractLocation.Replace('\\', Path.DirectorySeparatorChar));
 
                 ZipInputStream s = new ZipInputStream(File.OpenRead(zipFileName));
-                ZipEntry theEntry;
-
-                while ((theEntry = s.GetNextEntry()) != null)
+                try
                 {
-                    string directoryName = "";
-                    string entryFileName = "";
+                    ZipEntry theEntry;
 
-                    entryFileName = theEntry.Name;
-
-                    if (createFolders && entryFileName != "")
-                        directoryName = Path.GetDirectoryName(entryFileName) + "\\";
-
-                    string fileName = Path.GetFileName(entryFileName);
-
-                    //skip entries whose path leads outside the extract location
-                    string fullDirectory = Path.GetFullPath((extractLocation + directoryName).Replace('\\', Path.DirectorySeparatorChar));
-                    if (!fullDirectory.EndsWith("\\"))
-                        fullDirectory += "\\";
-                    if (!fullDirectory.StartsWith(fullExtractLocation, StringComparison.OrdinalIgnoreCase))
-                        continue;
-
-                    //create the directory if it doesnt exist
-                    Directory.CreateDirectory(extractLocation + directoryName);
-
-                    // extract file
-                    if (fileName != "")
+                    while ((theEntry = s.GetNextEntry()) != null)
                     {
-                        if ((File.Exists(extractLocation + directoryName + fileName) && overWrite == true) || (!File.Exists(extractLocation + directoryName + fileName)))
+                        string directoryName = "";
+                        string entryFileName = "";
+
+                        entryFileName = theEntry.Name;
+
+                        if (createFolders && entryFileName != "")
+                            directoryName = Path.GetDirectoryName(entryFileName) + "\\";
+
+                        string fileName = Path.GetFileName(entryFileName);
+
+                        //skip entries whose path leads outside the extract location
+                        string fullDirectory = Path.GetFullPath((extractLocation + directoryName).Replace('\\', Path.DirectorySeparatorChar));
+                        if (!fullDirectory.EndsWith("\\"))
+                            fullDirectory += "\\";
+                        if (!fullDirectory.StartsWith(fullExtractLocation, StringComparison.OrdinalIgnoreCase))
+                            continue;
+
+                        //create the directory if it doesnt exist
+                        Directory.CreateDirectory(extractLocation + directoryName);
+
+                        // extract file
+                        if (fileName != "")
                         {
-                            FileStream streamWriter = File.Create(extractLocation + directoryName + fileName);
-                            int size = 2048;
-                            byte[] data = new byte[2048];
-
-                            while (true)
+                            if ((File.Exists(extractLocation + directoryName + fileName) && overWrite == true) || (!File.Exists(extractLocation + directoryName + fileName)))
                             {
-                                size = s.Read(data, 0, data.Length);
-                                if (size > 0)
-                                    streamWriter.Write(data, 0, size);
-                                else
-                                    break;
+                                FileStream streamWriter = File.Create(extractLocation + directoryName + fileName);
+                                int size = 2048;
+                                byte[] data = new byte[2048];
 
+                                try
+                                {
+                                    while (true)
+                                    {
+                                        size = s.Read(data, 0, data.Length);
+                                        if (size > 0)
+                                            streamWriter.Write(data, 0, size);
+                                        else
+                                            break;
+
+                                    }
+                                }
+                                finally
+                                {
+                                    streamWriter.Close();
+                                }
                             }
-
-                            streamWriter.Close();
                         }
-                    }
 
+                    }
                 }
-                s.Close();
+                finally
+                {
+                    s.Close();
+                }
             }
 
         }

@@ -42,7 +42,7 @@ namespace NetID.operations
 							}
 							catch
 							{
-								stream.Close();
+								if (stream!=null) stream.Close();
 								File.Delete(dir+"newver.zip");
 							}
 						}
