@@ -194,7 +194,11 @@ namespace NetID.Tests
 				SendFromNotifyWindow("mail.example");
 				Answer<ChooseLoginType>(c => c.comboBox1.SelectedItem = "bob");
 				Assert.Equal("bob", Field(other.Decrypt(other.ReadReply()), "user_f"));
-				// the person cancels the choice of login for a URL
+				// the person cancels the choice of login: for a login and for a URL
+				other.Send("login", "servicename=mail.example", "servicetype=WWW", "username=user_f");
+				SendFromNotifyWindow("mail.example");
+				Answer<ChooseLoginType>(null, DialogResult.Cancel);
+				Assert.Equal("ERR", other.Show(other.ReadReply()));
 				other.Send("saveloginurldata", "servicename=mail.example", "loginurl=http://mail.example/other", "username=u");
 				Answer<ChooseLoginType>(null, DialogResult.Cancel);
 				Assert.Equal("ERR", other.Show(other.ReadReply()));

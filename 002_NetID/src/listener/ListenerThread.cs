@@ -1076,6 +1076,8 @@ namespace NetID.listener
 							this.SendData(transport);
 						}
 					}
+					else
+						this.SendData(System.Text.Encoding.UTF8.GetBytes("ERR"));
 				}
 				else
 				{
@@ -1105,6 +1107,8 @@ namespace NetID.listener
 							
 
 					}
+					else
+						this.SendData(System.Text.Encoding.UTF8.GetBytes("ERR"));
 				}
 			}
 			catch
