@@ -66,9 +66,9 @@ namespace NetID.Tests
 			request.ServiceRequest = new NetIDServiceRequest();
 			request.ServiceRequest.ServiceName = "register.example";
 			request.commandsList.Add("register");
-			idm.AddLoginRequestToList(request);
+			Run(idm._NotifyWindow, delegate { idm.AddLoginRequestToList(request); });
 			ListenerTests.Pending(idm, "register.example");
-			idm.RemoveLoginRequestFromList(request);
+			Run(idm._NotifyWindow, delegate { idm.RemoveLoginRequestFromList(request); });
 			ListenerTests.Pending(idm, "register.example", false);
 			Stop(idm);
 		}
