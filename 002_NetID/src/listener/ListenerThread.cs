@@ -138,10 +138,11 @@ namespace NetID.listener
 					// the end marker may straddle two chunks: look for it from 6 bytes before this chunk (ASCII keeps one char a byte)
 					int from=Math.Max(0,bigbuffer.Length-reccounter-6);
 					strReceivedData=System.Text.Encoding.ASCII.GetString(bigbuffer,from,bigbuffer.Length-from);
-					if(strReceivedData.IndexOf("</EOT>")>-1)
+					int eot=strReceivedData.IndexOf("</EOT>");
+					if(eot>-1)
 					{
 						end=true;
-						System.Array.Resize(ref bigbuffer,from+strReceivedData.IndexOf("</EOT>"));
+						System.Array.Resize(ref bigbuffer,from+eot);
 					}
 
 					bytecounter=bytecounter+reccounter;

@@ -152,18 +152,19 @@ namespace NetID.server
                             // a marker may straddle two chunks: look from 6 bytes before this chunk (ASCII keeps one char a byte)
                             int from = Math.Max(0, retdata.Length - got - 6);
                             stringret = System.Text.Encoding.ASCII.GetString(retdata, from, retdata.Length - from);
-                            while (stringret.IndexOf("</Ping>") > -1)
+                            int ping;
+                            while ((ping = stringret.IndexOf("</Ping>")) > -1)
                             {
-                                int ping = from + stringret.IndexOf("</Ping>");
-                                Array.Copy(retdata, ping + 7, retdata, ping, retdata.Length - ping - 7);
+                                Array.Copy(retdata, from + ping + 7, retdata, from + ping, retdata.Length - from - ping - 7);
                                 Array.Resize(ref retdata, retdata.Length - 7);
-                                stringret = stringret.Remove(stringret.IndexOf("</Ping>"), 7);
+                                stringret = stringret.Remove(ping, 7);
                             }
 
-                            if (stringret.IndexOf("</EOT>") > -1)
+                            int eot = stringret.IndexOf("</EOT>");
+                            if (eot > -1)
                             {
                                 isend = true;
-                                Array.Resize(ref retdata, from + stringret.IndexOf("</EOT>"));
+                                Array.Resize(ref retdata, from + eot);
                             }
 
                         } while (!isend && total < (1024 * 10000));
