@@ -53,7 +53,7 @@ namespace AddOn
 			return Text(reply);
 		}
 
-		static NetIDServerCommand Command(string command, params string[] fields)
+		public static NetIDServerCommand Command(string command, params string[] fields)
 		{
 			NetIDServerCommand comm = new NetIDServerCommand();
 			comm.Command = command;
@@ -143,7 +143,7 @@ namespace AddOn
 			return Encoding.UTF8.GetString(b);
 		}
 
-		static byte[] Serialize(object o)
+		public static byte[] Serialize(object o)
 		{
 			MemoryStream ms = new MemoryStream();
 			StreamWriter w = new StreamWriter(ms);

@@ -112,13 +112,6 @@ namespace NetID.Tests
 			return addon.Show(reply);
 		}
 
-		static byte[] Xml(object o)
-		{
-			MemoryStream ms = new MemoryStream();
-			new System.Xml.Serialization.XmlSerializer(o.GetType()).Serialize(ms, o);
-			return ms.ToArray();
-		}
-
 		[Fact]
 		public void CheckDomainShutdownAndMessageFraming()
 		{
@@ -137,18 +130,9 @@ namespace NetID.Tests
 			Pending(form.idmanagement, "mail.example", false);
 
 			// the end marker split across two reads
-			NetIDServerCommand key = new NetIDServerCommand();
-			key.Command = "getpublickey";
-			key.Attributes = new NetIDServerAttribute[3];
-			string[] fields = { "PublicKey", new System.Security.Cryptography.RSACryptoServiceProvider(1024).ToXmlString(false), "AsymetricCryptMethod", "1", "SymetricCryptMethod", "0" };
-			for (int i = 0; i < 3; i++)
-			{
-				key.Attributes[i].RequestedField = fields[2 * i];
-				key.Attributes[i].ReturnField = Encoding.UTF8.GetBytes(fields[2 * i + 1]);
-			}
 			NetIDTransport t = new NetIDTransport();
-			t.Data = Xml(key);
-			byte[] message = Xml(t).Concat(Encoding.ASCII.GetBytes("</E")).ToArray();
+			t.Data = AddOnClient.Serialize(AddOnClient.Command("getpublickey", "PublicKey=" + new System.Security.Cryptography.RSACryptoServiceProvider(1024).ToXmlString(false), "AsymetricCryptMethod=1", "SymetricCryptMethod=0"));
+			byte[] message = AddOnClient.Serialize(t).Concat(Encoding.ASCII.GetBytes("</E")).ToArray();
 			using (TcpClient raw = new TcpClient("127.0.0.1", 909))
 			{
 				NetworkStream stream = raw.GetStream();

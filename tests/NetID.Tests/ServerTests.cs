@@ -6,7 +6,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Xml.Serialization;
+using AddOn;
 using NetID.identity;
 using NetID.server;
 using NetIDStandIn;
@@ -114,18 +114,8 @@ namespace NetID.Tests
 		[Fact]
 		public void KeyExchangeReadsMarkersSplitAcrossReadsAndRefusesAnUnreadableReply()
 		{
-			NetIDServerCommand key = new NetIDServerCommand();
-			key.Command = "PublicKey";
-			key.Attributes = new NetIDServerAttribute[3];
-			string[] fields = { "Key", new RSACryptoServiceProvider(1024).ToXmlString(false), "AsymetricCryptMethod", "1", "SymetricCryptMethod", "0" };
-			for (int i = 0; i < 3; i++)
-			{
-				key.Attributes[i].RequestedField = fields[2 * i];
-				key.Attributes[i].ReturnField = Encoding.UTF8.GetBytes(fields[2 * i + 1]);
-			}
-			MemoryStream xml = new MemoryStream();
-			new XmlSerializer(typeof(NetIDServerCommand)).Serialize(xml, key);
-			ServerAnswers("</Pi", "ng>" + Encoding.UTF8.GetString(xml.ToArray()) + "</E", "OT>");
+			byte[] key = AddOnClient.Serialize(AddOnClient.Command("PublicKey", "Key=" + new RSACryptoServiceProvider(1024).ToXmlString(false), "AsymetricCryptMethod=1", "SymetricCryptMethod=0"));
+			ServerAnswers("</Pi", "ng>" + Encoding.UTF8.GetString(key) + "</E", "OT>");
 			ServerOperation so = new ServerOperation();
 			Assert.True(so.ConnectToServer("127.0.0.1"));
 			Assert.True(so.GetPublicKey());
