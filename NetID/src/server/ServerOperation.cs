@@ -11,7 +11,7 @@ using System.Drawing;
 namespace NetID.server
 {
     /// <summary>
-    /// Zawiera metody odwzorowuj¹ce dzia³anie serwera uwerzytelniania NetID
+    /// Zawiera metody odwzorowujące działanie serwera uwerzytelniania NetID
     /// </summary>
     public class ServerOperation
     {
@@ -25,7 +25,7 @@ namespace NetID.server
         private Socket _worksocket = null;
         
         /// <summary>
-        /// Inicjalizuje klasê ServerOeration, generuje parê kluczy do komunikacji asymetrycznej
+        /// Inicjalizuje klasę ServerOeration, generuje parę kluczy do komunikacji asymetrycznej
         /// </summary>
         public ServerOperation()
         {
@@ -35,7 +35,7 @@ namespace NetID.server
         }
 
         /// <summary>
-        /// Inicjalizuje klasê ServerOperation
+        /// Inicjalizuje klasę ServerOperation
         /// </summary>
         public ServerOperation(string publickey, string privatekey)
         {
@@ -44,7 +44,7 @@ namespace NetID.server
         }
 
         /// <summary>
-        /// Roz³¹cza klienta
+        /// Rozłącza klienta
         /// </summary>
         public void Disconect()
         {
@@ -547,7 +547,7 @@ namespace NetID.server
         /// Loguje na konto NetID
         /// </summary>
         /// <param name="username">Nazwa uzytkownika</param>
-        /// <param name="password">Has³o</param>
+        /// <param name="password">Hasło</param>
         public bool Login(string username, string password)
         {
             NetIDServerCommand comm = new NetIDServerCommand();
