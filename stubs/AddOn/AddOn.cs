@@ -79,7 +79,7 @@ namespace AddOn
 			t.Data = ServerCryptography.EncryptRijandel(key, Serialize(Command(command, fields)), Bits);
 			t.Envelope.Data = ServerCryptography.EncryptRSA(key, ListenerKey);
 			t.Sign.HashType = HashTypes.SHA512;
-			t.Sign.Sign = ServerCryptography.SignDataSHA512RSA(rsa.ToXmlString(true), t.Data);
+			t.Sign.Sign = ServerCryptography.SignDataSHA1RSA(rsa.ToXmlString(true), t.Data);
 			Write(Serialize(t));
 		}
 
@@ -120,7 +120,7 @@ namespace AddOn
 			NetIDTransport t;
 			try { t = (NetIDTransport)Deserialize(typeof(NetIDTransport), reply); }
 			catch (InvalidOperationException) { return null; }
-			if (t.Envelope.Data == null || t.Sign.Sign == null || !ServerCryptography.VerifySignedDataSHA512RSA(ListenerKey, t.Data, t.Sign.Sign)) return null;
+			if (t.Envelope.Data == null || t.Sign.Sign == null || !ServerCryptography.VerifySignedDataSHA1RSA(ListenerKey, t.Data, t.Sign.Sign)) return null;
 			byte[] key = ServerCryptography.DecryptRSA(t.Envelope.Data, rsa.ToXmlString(true));
 			return (NetIDServerCommand)Deserialize(typeof(NetIDServerCommand), ServerCryptography.DecryptRijandel(key, t.Data, Bits));
 		}

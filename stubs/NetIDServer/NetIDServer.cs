@@ -82,7 +82,7 @@ namespace NetIDStandIn
                             "AsymetricCryptMethod", Encoding.UTF8.GetBytes("1"), "SymetricCryptMethod", Encoding.UTF8.GetBytes(((int)symmetric).ToString()))));
                         continue;
                     }
-                    if (clientKey != null && tr.Sign.Sign != null && ServerCryptography.VerifySignedDataSHA512RSA(clientKey, tr.Data, tr.Sign.Sign))
+                    if (clientKey != null && tr.Sign.Sign != null && ServerCryptography.VerifySignedDataSHA1RSA(clientKey, tr.Data, tr.Sign.Sign))
                     {
                         byte[] key = ServerCryptography.DecryptRSA(tr.Envelope.Data, privateKey);
                         if (key != null) cmd = (NetIDServerCommand)Load(typeof(NetIDServerCommand), ServerCryptography.DecryptRijandel(key, tr.Data, Bits));
@@ -180,7 +180,7 @@ namespace NetIDStandIn
             t.Data = ServerCryptography.EncryptRijandel(key, Save(answer), Bits);
             t.Envelope.Data = ServerCryptography.EncryptRSA(key, clientKey);
             t.Sign.HashType = HashTypes.SHA512;
-            t.Sign.Sign = ServerCryptography.SignDataSHA512RSA(privateKey, t.Data);
+            t.Sign.Sign = ServerCryptography.SignDataSHA1RSA(privateKey, t.Data);
             return Save(t);
         }
 

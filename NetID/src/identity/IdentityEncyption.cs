@@ -51,13 +51,13 @@ namespace NetID.identity
                 rijnadelIV[i - key.Length / 2] = key[i];
             }
 
-            RijndaelManaged Aes128 = new RijndaelManaged();
-            Aes128.BlockSize = 256;
-            Aes128.KeySize = 256;
-            Aes128.Key = rijndelkey;
-            Aes128.IV = rijnadelIV;
+            RijndaelManaged rijndael = new RijndaelManaged();
+            rijndael.BlockSize = 256;
+            rijndael.KeySize = 256;
+            rijndael.Key = rijndelkey;
+            rijndael.IV = rijnadelIV;
 
-            ICryptoTransform encryptor = Aes128.CreateEncryptor(rijndelkey, rijnadelIV);
+            ICryptoTransform encryptor = rijndael.CreateEncryptor(rijndelkey, rijnadelIV);
 
             MemoryStream ms = new MemoryStream();
             CryptoStream cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Write);
@@ -87,16 +87,16 @@ namespace NetID.identity
                 rijnadelIV[i - key.Length / 2] = key[i];
             }
 
-            RijndaelManaged Aes128 = new RijndaelManaged();
-            Aes128.BlockSize = 256;
-            Aes128.KeySize = 256;
-            Aes128.Key = rijndelkey;
-            Aes128.IV = rijnadelIV;
+            RijndaelManaged rijndael = new RijndaelManaged();
+            rijndael.BlockSize = 256;
+            rijndael.KeySize = 256;
+            rijndael.Key = rijndelkey;
+            rijndael.IV = rijnadelIV;
 
-            ICryptoTransform encryptor = Aes128.CreateDecryptor(rijndelkey, rijnadelIV);
+            ICryptoTransform decryptor = rijndael.CreateDecryptor(rijndelkey, rijnadelIV);
 
             System.IO.MemoryStream ms = new System.IO.MemoryStream(todecrypt);
-            CryptoStream cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Read);
+            CryptoStream cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read);
 
             toret = new byte[todecrypt.Length];
             int read = cs.Read(toret, 0, toret.Length);

@@ -1280,14 +1280,14 @@ namespace NetID.listener
 				{
 					if(req.Sign.Sign!=null && req.Sign.Sign.Length>0)
 					{
-						if(!NetID.server.ServerCryptography.VerifySignedDataSHA512RSA(_ServerPublicKey,req.Data,req.Sign.Sign))
+						if(!NetID.server.ServerCryptography.VerifySignedDataSHA1RSA(_ServerPublicKey,req.Data,req.Sign.Sign))
 						{
 							return null;
 						}
 					}
 
 					byte[] encyptionkey=null;
-					byte[] crypteddata=null;
+					byte[] decrypteddata=null;
 
 					switch(this._ServerAsymetricCryptMethod)
 					{
@@ -1302,14 +1302,14 @@ namespace NetID.listener
 					switch(this._ServerSymetricCryptMethod)
 					{
 						case CryptMethod.AES128:
-							crypteddata=NetID.server.ServerCryptography.DecryptRijandel(encyptionkey,req.Data,128);
+							decrypteddata=NetID.server.ServerCryptography.DecryptRijandel(encyptionkey,req.Data,128);
 							break;
 						case CryptMethod.AES256:
-							crypteddata=NetID.server.ServerCryptography.DecryptRijandel(encyptionkey,req.Data,256);
+							decrypteddata=NetID.server.ServerCryptography.DecryptRijandel(encyptionkey,req.Data,256);
 							break;
 					}
 
-					return crypteddata;
+					return decrypteddata;
 				}
 				catch
 				{
@@ -1415,7 +1415,7 @@ namespace NetID.listener
 					{
 						req.Envelope.Data=NetID.server.ServerCryptography.EncryptRSA(SymKey,_ServerPublicKey);
 						req.Sign.HashType=HashTypes.SHA512;
-						req.Sign.Sign=NetID.server.ServerCryptography.SignDataSHA512RSA(this._PrivateKey,returnvalue);
+						req.Sign.Sign=NetID.server.ServerCryptography.SignDataSHA1RSA(this._PrivateKey,returnvalue);
 					}
 				}
 				else

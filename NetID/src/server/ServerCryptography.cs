@@ -138,10 +138,10 @@ namespace NetID.server
         /// <summary>
         /// Create SHA1 digest signature for given Data.
         /// </summary>
-        public static byte[] SignDataSHA512RSA(string key, byte[] data)
+        public static byte[] SignDataSHA1RSA(string key, byte[] data)
         {
-            SHA1 SHA512 = new SHA1Managed();
-            byte[] hash = SHA512.ComputeHash(data);
+            SHA1 sha1 = new SHA1Managed();
+            byte[] hash = sha1.ComputeHash(data);
 
             RSACryptoServiceProvider _RSA = new RSACryptoServiceProvider();
             _RSA.FromXmlString(key);
@@ -152,10 +152,10 @@ namespace NetID.server
         /// <summary>
         /// Verify SHA1 digest signature for given Data.
         /// </summary>
-        public static bool VerifySignedDataSHA512RSA(string key, byte[] data, byte[] hash)
+        public static bool VerifySignedDataSHA1RSA(string key, byte[] data, byte[] hash)
         {
-            SHA1 SHA512 = new SHA1Managed();
-            byte[] nhash = SHA512.ComputeHash(data);
+            SHA1 sha1 = new SHA1Managed();
+            byte[] nhash = sha1.ComputeHash(data);
 
             RSACryptoServiceProvider _RSA = new RSACryptoServiceProvider();
             _RSA.FromXmlString(key);

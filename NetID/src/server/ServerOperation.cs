@@ -670,7 +670,7 @@ namespace NetID.server
                 try
                 {
                     if (req.Sign.Sign == null || req.Sign.Sign.Length == 0) return null;
-                    if (!ServerCryptography.VerifySignedDataSHA512RSA(this._ServerPublicKey, req.Data, req.Sign.Sign)) return null;
+                    if (!ServerCryptography.VerifySignedDataSHA1RSA(this._ServerPublicKey, req.Data, req.Sign.Sign)) return null;
                     byte[] aeskey = null;
                     byte[] data = null;
                     switch (this._ServerAsymetricCryptMethod)
@@ -770,7 +770,7 @@ namespace NetID.server
                             {
                                 rets.Envelope.Data = ServerCryptography.EncryptRSA(aeskey, this._ServerPublicKey);
                                 rets.Sign.HashType = HashTypes.SHA512;
-                                rets.Sign.Sign = ServerCryptography.SignDataSHA512RSA(this._PrivateKey, encryptdata);
+                                rets.Sign.Sign = ServerCryptography.SignDataSHA1RSA(this._PrivateKey, encryptdata);
                             }
                         }
                         else encryptdata = data;
