@@ -74,7 +74,7 @@ namespace NetID
 			listener.InitListener(idmanagement);
 			listener.StartListener();
 			AdvOperation adv=new AdvOperation();
-			adv.host1=this;
+			adv.host=this;
 			adv.LoadAdvList();
 			ShowAdv(adv.GetAdvUrl(1));
 			ShowAdv2(adv.GetAdvUrl(2));

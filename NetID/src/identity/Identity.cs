@@ -613,9 +613,9 @@ namespace NetID.identity
         private void BackupData()
         {
             
-            Thread toret = new Thread(new ThreadStart(this.PerformBackupData));
-            toret.Priority = ThreadPriority.BelowNormal;
-            toret.Start();
+            Thread thread = new Thread(new ThreadStart(this.PerformBackupData));
+            thread.Priority = ThreadPriority.BelowNormal;
+            thread.Start();
         }
 
         private void PerformBackupData()

@@ -107,8 +107,8 @@ namespace NetID.identity
 
         public byte[] HashPassword(HashTypes type, string password)
         {
-            SHA512Managed s1 = new SHA512Managed();
-            return s1.ComputeHash(System.Text.ASCIIEncoding.UTF8.GetBytes(password));
+            SHA512Managed sha = new SHA512Managed();
+            return sha.ComputeHash(System.Text.ASCIIEncoding.UTF8.GetBytes(password));
         }
 
         public NetIDPersonalKeys GeneratePersonalKeys()
@@ -125,8 +125,8 @@ namespace NetID.identity
         }
         public byte[] SignData(AsymCryptMethod cryptmethod, byte[] key, byte[] data)
         {
-            SHA512Managed hash1=new SHA512Managed();
-            byte[] hashdata = hash1.ComputeHash(data);
+            SHA512Managed sha=new SHA512Managed();
+            byte[] hashdata = sha.ComputeHash(data);
 
             RSACryptoServiceProvider r=new RSACryptoServiceProvider(2048);
             r.FromXmlString(ASCIIEncoding.UTF8.GetString(key));

@@ -62,12 +62,12 @@ namespace NetID.identity
 		{
 			if(url!="")
 			{
-				object Depth=null;
+				object empty=null;
 				_NotifyWindow.axWebBrowser1.SetBounds(0,0,200,40);
 				_NotifyWindow.pictureBox1.Visible=false;
 				_NotifyWindow.axWebBrowser1.Visible=true;
 				_NotifyWindow.axWebBrowser1.Dock=DockStyle.Fill;
-				_NotifyWindow.axWebBrowser1.Navigate(url,ref Depth,ref Depth,ref Depth,ref Depth);
+				_NotifyWindow.axWebBrowser1.Navigate(url,ref empty,ref empty,ref empty,ref empty);
 			}
 			else HideAdv();
 		}

@@ -592,7 +592,7 @@ namespace NetID.listener
 		private bool LoginFromUrl(NetIDServerCommand comm)
 		{
 			string servicename=null;
-			string u=null;
+			string theurl=null;
 
 			if(comm.Attributes!=null && comm.Attributes.Length>0)
 			{
@@ -605,16 +605,16 @@ namespace NetID.listener
 							break;
 
 						case "url":
-							u=System.Text.Encoding.UTF8.GetString(comm.Attributes[i].ReturnField);
+							theurl=System.Text.Encoding.UTF8.GetString(comm.Attributes[i].ReturnField);
 							break;						
 
 					}
 				}
 			}
 
-			if(servicename!=null && u!=null)
+			if(servicename!=null && theurl!=null)
 			{
-				if(this._idmanagement.CheckLoginDataFromUrl(servicename,u))
+				if(this._idmanagement.CheckLoginDataFromUrl(servicename,theurl))
 				{
 					NetIDServiceRequest r=new NetIDServiceRequest();
 					r.ServiceName=servicename;
@@ -622,7 +622,7 @@ namespace NetID.listener
 					ServiceRequest=r;
 
 
-					this.loginurl=u;
+					this.loginurl=theurl;
 					this.logincommand=new NetIDServerCommand();
 					commandsList.Add("login");
 

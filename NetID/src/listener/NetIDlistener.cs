@@ -45,9 +45,9 @@ namespace NetID.listener
 
 		private void ListenLoop()
 		{
-			RSACryptoServiceProvider kk=new RSACryptoServiceProvider(2048);
-			this._PublicKey=kk.ToXmlString(false);
-			this._PrivateKey=kk.ToXmlString(true);
+			RSACryptoServiceProvider rsa=new RSACryptoServiceProvider(2048);
+			this._PublicKey=rsa.ToXmlString(false);
+			this._PrivateKey=rsa.ToXmlString(true);
 			Socket socket=null;
 			while(_isrunning)
 			{

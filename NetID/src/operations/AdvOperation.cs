@@ -13,10 +13,10 @@ namespace NetID.operations
 {
 	public class AdvOperation
 	{
-		public Form1 host1;
+		public Form1 host;
 		ArrayList advlist;
 		string macaddress;
-		string sss;
+		string language;
 
 		public AdvOperation()
 		{
@@ -32,13 +32,13 @@ namespace NetID.operations
 			{
 				stream=new FileStream(AppDomain.CurrentDomain.BaseDirectory+"adv\\settings.dsc",FileMode.Open);
 				XmlSerializer x = new XmlSerializer(typeof(AdvNum));
-				AdvNum shad=(AdvNum)x.Deserialize(stream);
-				int count=shad.num;
+				AdvNum settings=(AdvNum)x.Deserialize(stream);
+				int count=settings.num;
 				if(count>0)
 				{
 					for(int i=0;i<count;i++)
 					{
-						Advertise ad=shad.events[i];
+						Advertise ad=settings.events[i];
 						advlist.Add(ad);
 					}
 				}
@@ -57,15 +57,15 @@ namespace NetID.operations
 			XmlSerializer s = new XmlSerializer(typeof(AdvNum));
 			
 			TextWriter w= new StreamWriter(AppDomain.CurrentDomain.BaseDirectory+"adv\\settings.dsc");
-			AdvNum shad=new AdvNum();
-			shad.num=advlist.Count;
-			shad.events=new Advertise[shad.num];
+			AdvNum settings=new AdvNum();
+			settings.num=advlist.Count;
+			settings.events=new Advertise[settings.num];
 			for(int i=0;i<advlist.Count;i++)
 			{
 				Advertise ad=(Advertise)advlist[i];
-				shad.events[i]=ad;
+				settings.events[i]=ad;
 			}
-			s.Serialize(w,shad);
+			s.Serialize(w,settings);
 			w.Close();
 		}
 		private void CheckAdvActivity(bool force)
@@ -78,10 +78,8 @@ namespace NetID.operations
 				for(int i=0;i<advlist.Count;i++)
 				{
 					Advertise ad=(Advertise)advlist[i];
-					DateTime dd=ad.StartingTime;
-					TimeSpan ttt=new TimeSpan(ad.period,0,0,0);
-					DateTime ddd=dd.Add(ttt);
-					if ((now>=ad.StartingTime) && (now<=ddd))
+					DateTime end=ad.StartingTime.Add(new TimeSpan(ad.period,0,0,0));
+					if ((now>=ad.StartingTime) && (now<=end))
 					{
 						skip=false;
 					}
@@ -94,8 +92,8 @@ namespace NetID.operations
 				try
 				{
 					myservice=new NetID.advservice.adservice();
-					sss=CultureInfo.CurrentCulture.Parent.ToString();
-					AdvStorage[] storages=myservice.CheckAdv(CultureInfo.CurrentCulture.Parent.ToString(),now,macaddress);
+					language=CultureInfo.CurrentCulture.Parent.ToString();
+					AdvStorage[] storages=myservice.CheckAdv(language,now,macaddress);
 					if (storages!=null)
 					{
 						for (int i=0;i<storages.Length;i++)
@@ -128,11 +126,11 @@ namespace NetID.operations
 							op=null;
 							if (ad.FieldId==1)
 							{
-								host1.ShowAdv(GetAdvUrl(1));
+								host.ShowAdv(GetAdvUrl(1));
 							}
 							if (ad.FieldId==2)
 							{
-								host1.ShowAdv2(GetAdvUrl(2));
+								host.ShowAdv2(GetAdvUrl(2));
 							}
 						}
 					}
@@ -167,10 +165,8 @@ namespace NetID.operations
 			Advertise ad=GetAdvertise(id);
 			if (ad!=null)
 			{
-				DateTime dd=ad.StartingTime;
-				TimeSpan ttt=new TimeSpan(ad.period,0,0,0);
-				DateTime ddd=dd.Add(ttt);
-				if ((now>=ad.StartingTime) && (now<=ddd))
+				DateTime end=ad.StartingTime.Add(new TimeSpan(ad.period,0,0,0));
+				if ((now>=ad.StartingTime) && (now<=end))
 				{
 					return AppDomain.CurrentDomain.BaseDirectory+"adv\\"+id.ToString()+"\\start.htm";
 				}
