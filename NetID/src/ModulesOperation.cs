@@ -35,9 +35,7 @@ namespace NetID
                     while ((theEntry = s.GetNextEntry()) != null)
                     {
                         string directoryName = "";
-                        string entryFileName = "";
-
-                        entryFileName = theEntry.Name;
+                        string entryFileName = theEntry.Name;
 
                         if (createFolders && entryFileName != "")
                             directoryName = Path.GetDirectoryName(entryFileName) + "\\";
@@ -61,7 +59,7 @@ namespace NetID
                             {
                                 FileStream streamWriter = File.Create(extractLocation + directoryName + fileName);
                                 int size = 2048;
-                                byte[] data = new byte[2048];
+                                byte[] data = new byte[size];
 
                                 try
                                 {

@@ -42,7 +42,7 @@ namespace AddOn
 		/// <summary>Key exchange: sends our public key in a plain transport, keeps the listener's key</summary>
 		public string GetPublicKey()
 		{
-			NetIDServerCommand comm = Command("getpublickey", "PublicKey=" + rsa.ToXmlString(false), "AsymetricCryptMethod=1", "SymetricCryptMethod=" + (int)Symmetric);
+			NetIDServerCommand comm = Command("getpublickey", "PublicKey=" + rsa.ToXmlString(false), "AsymetricCryptMethod=" + (int)AsymCryptMethod.RSA2048, "SymetricCryptMethod=" + (int)Symmetric);
 			NetIDTransport t = new NetIDTransport();
 			t.Data = Serialize(comm);
 			Write(Serialize(t));

@@ -79,7 +79,7 @@ namespace NetIDStandIn
                         if (cmd.Command != "GetPublicKey") { Send(c, "ERR"); continue; }
                         clientKey = Encoding.UTF8.GetString(Attr(cmd, "PublicKey"));
                         Send(c, Save(Command("PublicKey", "Key", Encoding.UTF8.GetBytes(publicKey),
-                            "AsymetricCryptMethod", Encoding.UTF8.GetBytes("1"), "SymetricCryptMethod", Encoding.UTF8.GetBytes(((int)symmetric).ToString()))));
+                            "AsymetricCryptMethod", Encoding.UTF8.GetBytes(((int)AsymCryptMethod.RSA2048).ToString()), "SymetricCryptMethod", Encoding.UTF8.GetBytes(((int)symmetric).ToString()))));
                         continue;
                     }
                     if (clientKey != null && tr.Sign.Sign != null && ServerCryptography.VerifySignedDataSHA1RSA(clientKey, tr.Data, tr.Sign.Sign))

@@ -269,7 +269,7 @@ namespace NetID.identity
         {
             foreach (NetIDLoginData tempdata in this._LoginData)
             {
-                if ((object)tempdata == (object)logindata)
+                if (tempdata == logindata)
                     return tempdata;
             }
             return new NetIDLoginData();

@@ -28,14 +28,11 @@ namespace NetID.identity
 
         private byte[] EncryptAES256(byte[] key, byte[] data)
         {
-            byte[] encrdata = null;
-            encrdata = EncryptRijandel(key, data);
-            return encrdata;
+            return EncryptRijandel(key, data);
         }
 
         private byte[] EncryptRijandel(byte[] key, byte[] toencrypt)
         {
-            byte[] toret = null;
             byte[] rijndelkey = null;
             byte[] rijnadelIV = null;
 
@@ -65,8 +62,7 @@ namespace NetID.identity
             cs.Write(toencrypt, 0, toencrypt.Length);
             cs.FlushFinalBlock();
 
-            toret = ms.ToArray();
-            return toret ;
+            return ms.ToArray();
         }
 
         private byte[] DecryptRijandel(byte[] key, byte[] todecrypt)

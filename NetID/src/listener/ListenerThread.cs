@@ -314,7 +314,7 @@ namespace NetID.listener
 								NetIDLoginData cldata=(NetIDLoginData)logindata[i];
 								if(System.Text.Encoding.UTF8.GetString(cldata.Login)==savedlogin && System.Text.Encoding.UTF8.GetString(cldata.Password)==savedpassword && cldata.ServiceName==savedservicename)
 								{
-									ldata=(NetIDLoginData)cldata;
+									ldata=cldata;
 									savedlogin=null;
 									savedpassword=null;
 									savedservicename=null;
@@ -350,7 +350,7 @@ namespace NetID.listener
 										NetIDLoginData cldata=(NetIDLoginData)logindata[i];
 										if(System.Text.Encoding.UTF8.GetString(cldata.Login)==cl.comboBox1.Text)
 										{						
-											ldata=(NetIDLoginData)cldata;
+											ldata=cldata;
 											break;
 										}
 									}
@@ -764,8 +764,7 @@ namespace NetID.listener
 
 				for(int i=0;i<comm.Attributes.Length;i++)
 				{
-					NetIDServerAttribute a;
-					a=new NetIDServerAttribute();
+					NetIDServerAttribute a=new NetIDServerAttribute();
 					NetIDAdditionalData ad=GetProperlyAdditionalData(comm.Attributes[i].RequestedField);
 
 					if(ad.Name!=null)
@@ -812,15 +811,12 @@ namespace NetID.listener
 				{
 					if(_loggedindata.AdditionalData[i].Name==attrname)
 					{
-						NetIDAdditionalData addata=_loggedindata.AdditionalData[i];
-						return addata;
+						return _loggedindata.AdditionalData[i];
 					}
 				}
 			}
 
-			NetIDAdditionalData null_data=new NetIDAdditionalData();
-
-			return null_data;
+			return new NetIDAdditionalData();
 		}
 
 		public bool CheckCommandExist(string commandname)
@@ -1198,14 +1194,12 @@ namespace NetID.listener
 
 						NetIDServerAttribute attrasym=new NetIDServerAttribute();
 						attrasym.RequestedField="AsymetricCryptMethod";
-						int ct=1;
-						attrasym.ReturnField=System.Text.Encoding.UTF8.GetBytes(ct.ToString());
+						attrasym.ReturnField=System.Text.Encoding.UTF8.GetBytes(((int)AsymCryptMethod.RSA2048).ToString());
 
 
 						NetIDServerAttribute attrsym=new NetIDServerAttribute();
 						attrsym.RequestedField="SymetricCryptMethod";
-						ct=0;
-						attrsym.ReturnField=System.Text.Encoding.UTF8.GetBytes(ct.ToString());
+						attrsym.ReturnField=System.Text.Encoding.UTF8.GetBytes(((int)CryptMethod.AES256).ToString());
 
 
 						NetIDCommand.Attributes=new NetIDServerAttribute[3];
@@ -1369,8 +1363,7 @@ namespace NetID.listener
 		{
 			if (data!=null)
 			{
-				NetIDTransport req;
-				req=new NetIDTransport();
+				NetIDTransport req=new NetIDTransport();
 
 				byte[] returnvalue=null;
 

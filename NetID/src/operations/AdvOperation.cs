@@ -38,8 +38,7 @@ namespace NetID.operations
 				{
 					for(int i=0;i<count;i++)
 					{
-						Advertise ad=settings.events[i];
-						advlist.Add(ad);
+						advlist.Add(settings.events[i]);
 					}
 				}
 				stream.Close();
@@ -62,8 +61,7 @@ namespace NetID.operations
 			settings.events=new Advertise[settings.num];
 			for(int i=0;i<advlist.Count;i++)
 			{
-				Advertise ad=(Advertise)advlist[i];
-				settings.events[i]=ad;
+				settings.events[i]=(Advertise)advlist[i];
 			}
 			s.Serialize(w,settings);
 			w.Close();

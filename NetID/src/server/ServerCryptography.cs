@@ -12,15 +12,12 @@ namespace NetID.server
         /// </summary>
         public static byte[] EncryptRSA(byte[] toencrypt, string key)
         {
-            byte[] _encryptedData = null;
-            
             RSACryptoServiceProvider _objRSAEncrypt = new RSACryptoServiceProvider();
             _objRSAEncrypt.FromXmlString(key);
 
             try
             {
-                _encryptedData = _objRSAEncrypt.Encrypt(toencrypt, false);
-                return _encryptedData;
+                return _objRSAEncrypt.Encrypt(toencrypt, false);
             }
             catch
             {
@@ -34,15 +31,12 @@ namespace NetID.server
         /// </summary>
         public static byte[] DecryptRSA(byte[] todecrypt, string key)
         {
-            byte[] _decryptedData = null;
-
             RSACryptoServiceProvider _objRSADecrypt = new RSACryptoServiceProvider();
             _objRSADecrypt.FromXmlString(key);
             try
             {
 
-                _decryptedData = _objRSADecrypt.Decrypt(todecrypt, false);
-                return _decryptedData;
+                return _objRSADecrypt.Decrypt(todecrypt, false);
             }
             catch
             {
@@ -57,8 +51,6 @@ namespace NetID.server
         /// </summary>
         public static byte[] EncryptRijandel(byte[] key, byte[] toencrypt, int keylength)
         {
-            byte[] _encData = null;
-
             byte[] _rijandel_key = null;
             byte[] _rijandel_iv = null;
 
@@ -91,8 +83,7 @@ namespace NetID.server
             _crStream.FlushFinalBlock();
           
             //Move encrypted data to byte array
-            _encData = _encStream.ToArray();
-            return _encData;
+            return _encStream.ToArray();
         }
         /// <summary>
         /// Rijandel decryption with the given key and block length

@@ -373,8 +373,7 @@ namespace NetID.server
             {
                 try
                 {
-                    byte[] recvbuf = null;
-                    recvbuf = SendData(sendbuf);
+                    byte[] recvbuf = SendData(sendbuf);
                     if (System.Text.Encoding.UTF8.GetString(recvbuf) != "ERR")
                     {
                         NetIDServerCommand resp_command = ParseRequest(recvbuf);
@@ -433,8 +432,7 @@ namespace NetID.server
                         try
                         {
                             MemoryStream us = new MemoryStream(responsecomm.Attributes[0].ReturnField);
-                            Bitmap bmp = new Bitmap(us, false);                            
-                            return bmp;
+                            return new Bitmap(us, false);
                         }
                         catch { }
                     }
@@ -588,10 +586,10 @@ namespace NetID.server
             attr.ReturnField = System.Text.Encoding.UTF8.GetBytes(this._PublicKey);
             NetIDServerAttribute attr1;
             attr1.RequestedField = "AsymetricCryptMethod";
-            attr1.ReturnField = System.Text.Encoding.UTF8.GetBytes("1");
+            attr1.ReturnField = System.Text.Encoding.UTF8.GetBytes(((int)AsymCryptMethod.RSA2048).ToString());
             NetIDServerAttribute attr2;
             attr2.RequestedField = "SymetricCryptMethod";
-            attr2.ReturnField = System.Text.Encoding.UTF8.GetBytes("0");
+            attr2.ReturnField = System.Text.Encoding.UTF8.GetBytes(((int)CryptMethod.AES256).ToString());
             comm.Attributes = new NetIDServerAttribute[3];
             comm.Attributes[0] = attr;
             comm.Attributes[1] = attr1;
