@@ -107,12 +107,12 @@ namespace NetID.identity
 
         public string GetPublicKey()
         {
-            return System.Text.ASCIIEncoding.UTF8.GetString(_PersonalData.Keys.PublicKey);
+            return System.Text.Encoding.UTF8.GetString(_PersonalData.Keys.PublicKey);
         }
 
         public string GetPrivateKey()
         {
-            return System.Text.ASCIIEncoding.UTF8.GetString(_PersonalData.Keys.PrivateKey);
+            return System.Text.Encoding.UTF8.GetString(_PersonalData.Keys.PrivateKey);
         }
 
         //--------------------------------------------------------------------
@@ -600,8 +600,8 @@ namespace NetID.identity
             foreach (NetIDLoginData ld in this._LoginData)
             {
                 if (ld.ServiceName == servicename)
-                    if (System.Text.ASCIIEncoding.UTF8.GetString(ld.Login) == login)
-                        if (System.Text.ASCIIEncoding.UTF8.GetString(ld.Password) == password)
+                    if (System.Text.Encoding.UTF8.GetString(ld.Login) == login)
+                        if (System.Text.Encoding.UTF8.GetString(ld.Password) == password)
                             return true;
             }
             return false;
@@ -626,7 +626,7 @@ namespace NetID.identity
                 {
                     byte[] databackup = new byte[this.backupdata.Length];
                     this.backupdata.CopyTo(databackup, 0);
-                    NetID.server.ServerOperation server = new NetID.server.ServerOperation(System.Text.ASCIIEncoding.UTF8.GetString(this._PersonalData.Keys.PublicKey), System.Text.ASCIIEncoding.UTF8.GetString(this._PersonalData.Keys.PrivateKey));
+                    NetID.server.ServerOperation server = new NetID.server.ServerOperation(System.Text.Encoding.UTF8.GetString(this._PersonalData.Keys.PublicKey), System.Text.Encoding.UTF8.GetString(this._PersonalData.Keys.PrivateKey));
                     if (server.ConnectToServer(this._AuthHost.AuthHostIP) == true)
                         if (server.GetPublicKey() == true)
                             if (server.Login(this._NetIDNumber, this._PersonalData.ServerPassword) == true)

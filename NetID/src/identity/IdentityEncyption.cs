@@ -104,7 +104,7 @@ namespace NetID.identity
         public byte[] HashPassword(HashTypes type, string password)
         {
             SHA512Managed sha = new SHA512Managed();
-            return sha.ComputeHash(System.Text.ASCIIEncoding.UTF8.GetBytes(password));
+            return sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(password));
         }
 
         public NetIDPersonalKeys GeneratePersonalKeys()
@@ -114,8 +114,8 @@ namespace NetID.identity
             NetIDPersonalKeys toret = new NetIDPersonalKeys();
 
             toret.CryptMethod = AsymCryptMethod.RSA2048;
-            toret.PrivateKey = ASCIIEncoding.UTF8.GetBytes(r.ToXmlString(true));
-            toret.PublicKey = ASCIIEncoding.UTF8.GetBytes(r.ToXmlString(false));
+            toret.PrivateKey = Encoding.UTF8.GetBytes(r.ToXmlString(true));
+            toret.PublicKey = Encoding.UTF8.GetBytes(r.ToXmlString(false));
 
             return toret;
         }
@@ -125,7 +125,7 @@ namespace NetID.identity
             byte[] hashdata = sha.ComputeHash(data);
 
             RSACryptoServiceProvider r=new RSACryptoServiceProvider(2048);
-            r.FromXmlString(ASCIIEncoding.UTF8.GetString(key));
+            r.FromXmlString(Encoding.UTF8.GetString(key));
             return r.SignHash(hashdata, CryptoConfig.MapNameToOID("SHA512"));
         }
 
