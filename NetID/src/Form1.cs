@@ -69,7 +69,7 @@ namespace NetID
 			idmanagement.EnterPassword(Encoding.UTF8.GetBytes(password));
 			Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory+"Data");
 			idmanagement.LoadIdentities(password);
-			idmanagement.GetHost(this);
+			idmanagement.SetHost(this);
 			listener=new NetIDlistener();
 			listener.InitListener(idmanagement);
 			listener.StartListener();

@@ -256,10 +256,10 @@ namespace NetID.identity
 			}
 		}
 		/// <summary>
-		/// This function is necessessary because it gets the host to the object
+		/// This function is necessessary because it gives the host to the object
 		/// </summary>
 		/// <param name="host">Host object</param>
-		public void GetHost(Form1 host)
+		public void SetHost(Form1 host)
 		{
 			this.host=host;
 		}
