@@ -16,7 +16,6 @@ namespace NetID.operations
 		public Form1 host;
 		ArrayList advlist;
 		string macaddress;
-		string language;
 
 		public AdvOperation()
 		{
@@ -90,7 +89,7 @@ namespace NetID.operations
 				try
 				{
 					myservice=new NetID.advservice.adservice();
-					language=CultureInfo.CurrentCulture.Parent.ToString();
+					string language=CultureInfo.CurrentCulture.Parent.ToString();
 					AdvStorage[] storages=myservice.CheckAdv(language,now,macaddress);
 					if (storages!=null)
 					{
